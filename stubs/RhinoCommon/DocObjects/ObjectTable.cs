@@ -1,0 +1,61 @@
+// Stand-in for the CAD host's SDK: the document's object table.
+using System.Collections;
+using Rhino.Geometry;
+
+namespace Rhino.DocObjects.Tables
+{
+    public sealed class ObjectTable : IEnumerable<RhinoObject>
+    {
+        private readonly RhinoDoc doc;
+        private readonly List<RhinoObject> objects = new List<RhinoObject>();
+
+        internal ObjectTable(RhinoDoc doc)
+        {
+            this.doc = doc;
+        }
+
+        /// <summary>The live objects in the order they were added; input positions count from 1 in this order.</summary>
+        internal IReadOnlyList<RhinoObject> Live => objects.Where(o => !o.IsDeleted).ToList();
+
+        internal RhinoObject Find(Guid id) => objects.FirstOrDefault(o => o.Id == id && !o.IsDeleted);
+
+        internal RhinoObject AddObject(RhinoObject obj)
+        {
+            objects.Add(obj);
+            return obj;
+        }
+
+        internal Guid AddGeometry(GeometryBase geometry, ObjectAttributes attributes)
+        {
+            if (geometry == null)
+            {
+                return Guid.Empty;
+            }
+
+            return AddObject(new RhinoObject(doc, Guid.NewGuid(), geometry.Duplicate(), attributes)).Id;
+        }
+
+        /// <summary>Transforms a copy of the geometry; replacing keeps the object's id.</summary>
+        public Guid Transform(RhinoObject obj, Transform xform, bool deleteOriginal)
+        {
+            if (obj == null || obj.IsDeleted)
+            {
+                return Guid.Empty;
+            }
+
+            var geometry = obj.Geometry.Duplicate();
+            geometry.Transform(xform);
+            if (!deleteOriginal)
+            {
+                return AddGeometry(geometry, obj.Attributes);
+            }
+
+            obj.Geometry = geometry;
+            return obj.Id;
+        }
+
+        public IEnumerator<RhinoObject> GetEnumerator() => Live.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}

@@ -1,0 +1,75 @@
+// Stand-in for the CAD host's SDK: document objects, their attributes and references to them.
+using Rhino.Geometry;
+
+namespace Rhino.DocObjects
+{
+    [Flags]
+    public enum ObjectType : uint
+    {
+        None = 0,
+        Curve = 4,
+        Surface = 8,
+        Brep = 16,
+        Mesh = 32,
+        InstanceReference = 4096,
+        SubD = 262144,
+        PolysrfFilter = 2097152,
+        AnyObject = 4294967295,
+    }
+
+    public class ObjectAttributes : Runtime.CommonObject
+    {
+        public string Name { get; set; } = string.Empty;
+    }
+
+    public class RhinoObject
+    {
+        internal RhinoObject(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes)
+        {
+            Document = doc;
+            Id = id;
+            Geometry = geometry;
+            Attributes = attributes ?? new ObjectAttributes();
+        }
+
+        internal RhinoDoc Document { get; }
+        public Guid Id { get; }
+        public GeometryBase Geometry { get; internal set; }
+        public ObjectAttributes Attributes { get; internal set; }
+        public bool IsValid => !IsDeleted && Geometry != null && Geometry.IsValid;
+        internal bool IsDeleted { get; set; }
+        internal bool IsSelected { get; set; }
+
+        public ObjectType ObjectType => TypeOf(Geometry);
+
+        internal static ObjectType TypeOf(GeometryBase geometry) => geometry switch
+        {
+            _ => ObjectType.None,
+        };
+
+        /// <summary>Whether the object passes a getter's geometry filter.</summary>
+        internal bool Passes(ObjectType filter)
+        {
+            if (filter == ObjectType.None || filter == ObjectType.AnyObject)
+            {
+                return true;
+            }
+
+            return (ObjectType & filter) != 0;
+        }
+    }
+
+    public class ObjRef
+    {
+        private readonly RhinoObject rhinoObject;
+
+        internal ObjRef(RhinoObject rhinoObject)
+        {
+            this.rhinoObject = rhinoObject;
+        }
+
+        public RhinoObject Object() => rhinoObject;
+
+        public GeometryBase Geometry() => rhinoObject?.Geometry;
+    }
+}

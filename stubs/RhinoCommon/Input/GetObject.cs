@@ -1,0 +1,144 @@
+// Stand-in for the CAD host's SDK: getters that read their answers from the command line.
+// GetObject reads object ids or 1-based positions in the document's object list, separated by
+// spaces, checked against the geometry filter; an empty line is Nothing; Escape or the end of
+// input is Cancel.
+using Rhino.Commands;
+using Rhino.DocObjects;
+
+namespace Rhino.Input
+{
+    public enum GetResult
+    {
+        NoResult = 0,
+        Cancel = 1,
+        Nothing = 2,
+        Point = 8,
+        Object = 12,
+        Exit = 268435455,
+    }
+}
+
+namespace Rhino.Input.Custom
+{
+    public class GetBaseClass : IDisposable
+    {
+        private string prompt = string.Empty;
+        private bool acceptNothing;
+
+        internal GetResult Outcome { get; set; } = GetResult.NoResult;
+
+        public void SetCommandPrompt(string prompt) => this.prompt = prompt;
+
+        public void AcceptNothing(bool enable) => acceptNothing = enable;
+
+        public Result CommandResult() => Outcome switch
+        {
+            GetResult.Cancel => Result.Cancel,
+            GetResult.Nothing => Result.Nothing,
+            GetResult.NoResult => Result.Failure,
+            _ => Result.Success,
+        };
+
+        /// <summary>Shows the prompt and reads one line; null means Cancel, empty means Nothing.</summary>
+        internal string Prompt()
+        {
+            RhinoApp.SetCommandPrompt(prompt);
+            return RhinoApp.ReadLine();
+        }
+
+        /// <summary>The result of an empty answer.</summary>
+        internal GetResult EmptyAnswer() => acceptNothing ? GetResult.Nothing : GetResult.Cancel;
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class GetObject : GetBaseClass
+    {
+        private readonly List<ObjRef> picked = new List<ObjRef>();
+        private bool preSelect;
+
+        public bool GroupSelect { get; set; }
+        public bool SubObjectSelect { get; set; }
+        public bool DeselectAllBeforePostSelect { get; set; }
+        internal ObjectType GeometryFilter { get; set; } = ObjectType.AnyObject;
+
+        public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) => preSelect = enable;
+
+        public GetResult GetMultiple(int minimumNumber, int maximumNumber)
+        {
+            picked.Clear();
+            var doc = RhinoDoc.ActiveDoc;
+            if (preSelect)
+            {
+                var selected = doc.Objects.Live.Where(o => o.IsSelected && o.Passes(GeometryFilter)).ToList();
+                if (selected.Count >= Math.Max(1, minimumNumber))
+                {
+                    picked.AddRange(selected.Select(o => new ObjRef(o)));
+                    return Outcome = GetResult.Object;
+                }
+            }
+
+            while (true)
+            {
+                var line = Prompt();
+                if (line == null)
+                {
+                    return Outcome = GetResult.Cancel;
+                }
+
+                if (line.Length == 0)
+                {
+                    return Outcome = EmptyAnswer();
+                }
+
+                var objects = Resolve(doc, line);
+                if (objects != null && objects.Count >= Math.Max(1, minimumNumber) && (maximumNumber <= 0 || objects.Count <= maximumNumber))
+                {
+                    foreach (var obj in objects)
+                    {
+                        obj.IsSelected = true;
+                        picked.Add(new ObjRef(obj));
+                    }
+
+                    return Outcome = GetResult.Object;
+                }
+            }
+        }
+
+        public ObjRef[] Objects() => picked.ToArray();
+
+        /// <summary>The objects named by ids or 1-based positions, or null when one is unknown or filtered out.</summary>
+        internal List<RhinoObject> Resolve(RhinoDoc doc, string line)
+        {
+            var live = doc.Objects.Live;
+            var result = new List<RhinoObject>();
+            foreach (var token in line.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                RhinoObject obj = null;
+                if (Guid.TryParse(token, out var id))
+                {
+                    obj = doc.Objects.Find(id);
+                }
+                else if (int.TryParse(token, out var position) && position >= 1 && position <= live.Count)
+                {
+                    obj = live[position - 1];
+                }
+
+                if (obj == null || !obj.Passes(GeometryFilter))
+                {
+                    RhinoApp.WriteLine($"Not an object that can be picked here: {token}");
+                    return null;
+                }
+
+                if (!result.Contains(obj))
+                {
+                    result.Add(obj);
+                }
+            }
+
+            return result;
+        }
+    }
+}
