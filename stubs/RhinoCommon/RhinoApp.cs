@@ -43,14 +43,18 @@ namespace Rhino
 
         /// <summary>
         /// The next typed line, trimmed; null for Escape or the end of input. Escape and the end of
-        /// input also raise EscapeKeyPressed, as pressing Escape does in the host.
+        /// input also raise EscapeKeyPressed, as pressing Escape does in the host. Keystrokes that
+        /// its handlers send to end the pending prompt are dropped: the Escape has ended it already.
         /// </summary>
         internal static string ReadLine()
         {
             var line = typedLines.Count > 0 ? typedLines.Dequeue() : Console.In.ReadLine();
             if (line == null || line.Trim().Equals("Escape", StringComparison.OrdinalIgnoreCase))
             {
+                var waiting = typedLines.ToList();
                 EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
+                typedLines.Clear();
+                waiting.ForEach(typedLines.Enqueue);
                 return null;
             }
 

@@ -1,4 +1,5 @@
 // Stand-in for the CAD host's SDK: the document with its object table and views.
+using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
 
 namespace Rhino
@@ -13,6 +14,7 @@ namespace Rhino
         {
             Objects = new ObjectTable(this);
             Views = new ViewTable(this);
+            InstanceDefinitions = new InstanceDefinitionTable(this);
         }
 
         public static RhinoDoc ActiveDoc => activeDoc ??= new RhinoDoc();
@@ -20,6 +22,10 @@ namespace Rhino
         public ObjectTable Objects { get; }
 
         public ViewTable Views { get; }
+
+        public InstanceDefinitionTable InstanceDefinitions { get; }
+
+        public ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes();
 
         public uint BeginUndoRecord(string description)
         {

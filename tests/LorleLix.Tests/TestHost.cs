@@ -1,6 +1,9 @@
 using System.Reflection;
+using Control = Eto.Forms.Control;
+using LorleLix.Common.Settings;
 using Rhino;
 using Rhino.Commands;
+using Rhino.UI;
 using Rhino.PlugIns;
 using Xunit;
 
@@ -47,6 +50,38 @@ internal static class TestHost
             Assert.True(RhinoApp.RunScript(command, false));
             return Command.LastCommandResult;
         });
+
+    /// <summary>
+    /// Runs a settings command behind the licence check: as RunCommand(doc, mode) does once the
+    /// check has passed, the command creates its dialog and holds it while it runs.
+    /// </summary>
+    public static Result RunBehindLicence<TDialog>(CommandWithSettingsDialog<TDialog> command, Action<TDialog> whenShown, params string[] answers)
+        where TDialog : class, ISettingsDialog
+    {
+        Load();
+        var dialog = command.CreateDialog(RhinoEtoApp.MainWindow);
+        if (whenShown != null)
+        {
+            ((Control)(object)dialog).Shown += (_, _) => whenShown(dialog);
+        }
+
+        typeof(CommandWithSettingsDialog<TDialog>)
+            .GetField("settingsDialog", BindingFlags.NonPublic | BindingFlags.Instance)
+            .SetValue(command, dialog);
+        Type(answers);
+        return command.RunCommand(Doc, dialog);
+    }
+
+    /// <summary>Deletes every object, so a test starts from an empty document.</summary>
+    public static RhinoDoc EmptyDoc()
+    {
+        foreach (var obj in Doc.Objects.ToList())
+        {
+            Doc.Objects.Delete(obj.Id, true);
+        }
+
+        return Doc;
+    }
 
     public static void Type(params string[] answers)
     {

@@ -17,7 +17,7 @@ namespace Rhino.DocObjects.Tables
         /// <summary>The live objects in the order they were added; input positions count from 1 in this order.</summary>
         internal IReadOnlyList<RhinoObject> Live => objects.Where(o => !o.IsDeleted).ToList();
 
-        internal RhinoObject Find(Guid id) => objects.FirstOrDefault(o => o.Id == id && !o.IsDeleted);
+        public RhinoObject FindId(Guid id) => objects.FirstOrDefault(o => o.Id == id && !o.IsDeleted);
 
         internal RhinoObject AddObject(RhinoObject obj)
         {
@@ -32,7 +32,25 @@ namespace Rhino.DocObjects.Tables
                 return Guid.Empty;
             }
 
-            return AddObject(new RhinoObject(doc, Guid.NewGuid(), geometry.Duplicate(), attributes)).Id;
+            return AddObject(RhinoObject.Create(doc, Guid.NewGuid(), geometry.Duplicate(), attributes)).Id;
+        }
+
+        public Guid Add(GeometryBase geometry) => AddGeometry(geometry, null);
+
+        public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform) =>
+            AddGeometry(new InstanceReferenceGeometry(doc.InstanceDefinitions[instanceDefinitionIndex], instanceXform), null);
+
+        public bool Delete(Guid objectId, bool quiet)
+        {
+            var obj = FindId(objectId);
+            if (obj == null)
+            {
+                return false;
+            }
+
+            obj.IsDeleted = true;
+            obj.IsSelected = false;
+            return true;
         }
 
         /// <summary>Transforms a copy of the geometry; replacing keeps the object's id.</summary>

@@ -17,9 +17,26 @@ namespace Rhino.DocObjects
         AnyObject = 4294967295,
     }
 
+    public enum ObjectColorSource
+    {
+        ColorFromLayer = 0,
+        ColorFromObject = 1,
+        ColorFromMaterial = 2,
+        ColorFromParent = 3,
+    }
+
+    public enum ObjectMaterialSource
+    {
+        MaterialFromLayer = 0,
+        MaterialFromObject = 1,
+        MaterialFromParent = 3,
+    }
+
     public class ObjectAttributes : Runtime.CommonObject
     {
         public string Name { get; set; } = string.Empty;
+        public ObjectColorSource ColorSource { get; set; }
+        public ObjectMaterialSource MaterialSource { get; set; }
     }
 
     public class RhinoObject
@@ -42,8 +59,16 @@ namespace Rhino.DocObjects
 
         public ObjectType ObjectType => TypeOf(Geometry);
 
+        internal static RhinoObject Create(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes) =>
+            geometry is InstanceReferenceGeometry reference
+                ? new InstanceObject(doc, id, reference, attributes)
+                : new RhinoObject(doc, id, geometry, attributes);
+
         internal static ObjectType TypeOf(GeometryBase geometry) => geometry switch
         {
+            Mesh => ObjectType.Mesh,
+            Curve => ObjectType.Curve,
+            InstanceReferenceGeometry => ObjectType.InstanceReference,
             _ => ObjectType.None,
         };
 

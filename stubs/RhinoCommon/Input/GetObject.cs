@@ -3,7 +3,9 @@
 // spaces, checked against the geometry filter; an empty line is Nothing; Escape or the end of
 // input is Cancel.
 using Rhino.Commands;
+using Rhino.Display;
 using Rhino.DocObjects;
+using Rhino.Geometry;
 
 namespace Rhino.Input
 {
@@ -27,6 +29,12 @@ namespace Rhino.Input.Custom
 
         internal GetResult Outcome { get; set; } = GetResult.NoResult;
 
+        internal Point3d PickedPoint { get; set; } = Point3d.Unset;
+
+        public Point3d Point() => PickedPoint;
+
+        public RhinoView View() => RhinoDoc.ActiveDoc.Views.ActiveView;
+
         public void SetCommandPrompt(string prompt) => this.prompt = prompt;
 
         public void AcceptNothing(bool enable) => acceptNothing = enable;
@@ -39,15 +47,26 @@ namespace Rhino.Input.Custom
             _ => Result.Success,
         };
 
-        /// <summary>Shows the prompt and reads one line; null means Cancel, empty means Nothing.</summary>
-        internal string Prompt()
+        /// <summary>
+        /// Prompts until an answer is taken: Escape or the end of input is Cancel, an empty line is
+        /// Nothing when that is accepted (else Cancel), and any other line is handed to the parser,
+        /// which returns null to ask again.
+        /// </summary>
+        internal GetResult ReadAnswer(Func<string, GetResult?> parse)
         {
-            RhinoApp.SetCommandPrompt(prompt);
-            return RhinoApp.ReadLine();
+            while (true)
+            {
+                RhinoApp.SetCommandPrompt(prompt);
+                var line = RhinoApp.ReadLine();
+                var result = line == null ? GetResult.Cancel
+                    : line.Length == 0 ? (acceptNothing ? GetResult.Nothing : GetResult.Cancel)
+                    : parse(line);
+                if (result != null)
+                {
+                    return Outcome = result.Value;
+                }
+            }
         }
-
-        /// <summary>The result of an empty answer.</summary>
-        internal GetResult EmptyAnswer() => acceptNothing ? GetResult.Nothing : GetResult.Cancel;
 
         public void Dispose()
         {
@@ -80,31 +99,22 @@ namespace Rhino.Input.Custom
                 }
             }
 
-            while (true)
+            return ReadAnswer(line =>
             {
-                var line = Prompt();
-                if (line == null)
-                {
-                    return Outcome = GetResult.Cancel;
-                }
-
-                if (line.Length == 0)
-                {
-                    return Outcome = EmptyAnswer();
-                }
-
                 var objects = Resolve(doc, line);
-                if (objects != null && objects.Count >= Math.Max(1, minimumNumber) && (maximumNumber <= 0 || objects.Count <= maximumNumber))
+                if (objects == null || objects.Count < Math.Max(1, minimumNumber) || (maximumNumber > 0 && objects.Count > maximumNumber))
                 {
-                    foreach (var obj in objects)
-                    {
-                        obj.IsSelected = true;
-                        picked.Add(new ObjRef(obj));
-                    }
-
-                    return Outcome = GetResult.Object;
+                    return null;
                 }
-            }
+
+                foreach (var obj in objects)
+                {
+                    obj.IsSelected = true;
+                    picked.Add(new ObjRef(obj));
+                }
+
+                return GetResult.Object;
+            });
         }
 
         public ObjRef[] Objects() => picked.ToArray();
@@ -119,7 +129,7 @@ namespace Rhino.Input.Custom
                 RhinoObject obj = null;
                 if (Guid.TryParse(token, out var id))
                 {
-                    obj = doc.Objects.Find(id);
+                    obj = doc.Objects.FindId(id);
                 }
                 else if (int.TryParse(token, out var position) && position >= 1 && position <= live.Count)
                 {

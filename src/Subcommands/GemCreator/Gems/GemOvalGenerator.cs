@@ -1,5 +1,4 @@
 using LorleLix.Common.Geometry;
-using LorleLix.Common.Guards;
 using LorleLix.Licensing;
 using LorleLix.Subcommands.GemCreator.Base;
 using Rhino.Geometry;

@@ -1,0 +1,99 @@
+// Stand-in for the CAD host's SDK: display conduits. Redrawing the views calls the bounding-box
+// and draw overrides of every enabled conduit with a pipeline that records what was drawn; there
+// is no renderer.
+using System.Drawing;
+using Rhino.Geometry;
+
+namespace Rhino.Display
+{
+    public abstract class DisplayConduit
+    {
+        private static readonly List<DisplayConduit> enabledConduits = new List<DisplayConduit>();
+
+        public bool Enabled
+        {
+            get => enabledConduits.Contains(this);
+            set
+            {
+                enabledConduits.Remove(this);
+                if (value)
+                {
+                    enabledConduits.Add(this);
+                }
+            }
+        }
+
+        protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e)
+        {
+        }
+
+        protected virtual void CalculateBoundingBoxZoomExtents(CalculateBoundingBoxEventArgs e)
+        {
+        }
+
+        protected virtual void DrawOverlay(DrawEventArgs e)
+        {
+        }
+
+        /// <summary>Draws every enabled conduit into a new pipeline for the viewport.</summary>
+        internal static DisplayPipeline DrawAll(RhinoViewport viewport)
+        {
+            var pipeline = new DisplayPipeline();
+            foreach (var conduit in enabledConduits.ToList())
+            {
+                var box = new CalculateBoundingBoxEventArgs();
+                conduit.CalculateBoundingBox(box);
+                conduit.CalculateBoundingBoxZoomExtents(box);
+                var args = new DrawEventArgs(pipeline, viewport);
+                conduit.DrawOverlay(args);
+            }
+
+            return pipeline;
+        }
+    }
+
+    public class CalculateBoundingBoxEventArgs : EventArgs
+    {
+        internal BoundingBox Box { get; private set; } = BoundingBox.Empty;
+
+        public void IncludeBoundingBox(BoundingBox box)
+        {
+            var union = Box;
+            union.Union(box);
+            Box = union;
+        }
+    }
+
+    public class DrawEventArgs : EventArgs
+    {
+        internal DrawEventArgs(DisplayPipeline display, RhinoViewport viewport)
+        {
+            Display = display;
+            Viewport = viewport;
+        }
+
+        public DisplayPipeline Display { get; }
+
+        internal RhinoViewport Viewport { get; }
+    }
+
+    /// <summary>One thing a conduit drew: what kind, the geometry, its colour, and the model transform in force.</summary>
+    internal sealed record Drawn(string Kind, object Geometry, Color Color, Transform ModelTransform);
+
+    public sealed class DisplayPipeline
+    {
+        internal List<Drawn> Drawn { get; } = new List<Drawn>();
+
+        public void DrawMeshWires(Mesh mesh, Color color) => Record("MeshWires", mesh, color);
+
+        public void DrawCurve(Curve curve, Color color) => Record("Curve", curve, color);
+
+        private void Record(string kind, object geometry, Color color)
+        {
+            if (geometry != null)
+            {
+                Drawn.Add(new Drawn(kind, geometry, color, Transform.Identity));
+            }
+        }
+    }
+}
