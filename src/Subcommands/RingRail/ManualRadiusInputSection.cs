@@ -32,17 +32,17 @@ namespace LorleLix.Subcommands.RingRail
             this.owner = owner;
             manualValueBox = new TextBox
             {
-                PlaceholderText = LorleLix.Common.Localization.StringLocalizer.Localize("{RingRailManualValuePlaceholder}"),
+                PlaceholderText = global::LorleLix.Common.Localization.StringLocalizer.Localize("{RingRailManualValuePlaceholder}"),
                 Width = inputWidth
             };
             diameterCheckBox = new CheckBox
             {
-                Text = LorleLix.Common.Localization.StringLocalizer.Localize("{RingRailDiameter}"),
+                Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{RingRailDiameter}"),
                 Checked = true
             };
             circumferenceCheckBox = new CheckBox
             {
-                Text = LorleLix.Common.Localization.StringLocalizer.Localize("{RingRailCircumference}"),
+                Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{RingRailCircumference}"),
                 Checked = false
             };
 
@@ -72,7 +72,7 @@ namespace LorleLix.Subcommands.RingRail
             InputRow = new TableRow(
                 new TableCell(new Label
                 {
-                    Text = LorleLix.Common.Localization.StringLocalizer.Localize("{RingRailManualInput}"),
+                    Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{RingRailManualInput}"),
                     Width = labelWidth,
                     Wrap = WrapMode.None
                 }),

@@ -49,7 +49,7 @@ namespace LorleLix.Subcommands.RingRail
 
             var countrySelectorBox = new ComboBox { ReadOnly = true, Width = 166 };
             countrySelectorBox.Items.AddRange(
-                LorleLix.Subcommands.RingRail.RingSizes.Sizes.Select(kvp => new ListItem { Text = kvp.Key, Tag = kvp.Value })
+                global::LorleLix.Subcommands.RingRail.RingSizes.Sizes.Select(kvp => new ListItem { Text = kvp.Key, Tag = kvp.Value })
             );
             var sizeSelectorBox = new ComboBox { Enabled = false, ReadOnly = true, Width = 166 };
 

@@ -82,7 +82,15 @@ namespace Rhino.Display
 
     public sealed class DisplayPipeline
     {
+        private readonly Stack<Transform> modelTransforms = new Stack<Transform>();
+
         internal List<Drawn> Drawn { get; } = new List<Drawn>();
+
+        public void PushModelTransform(Transform xform) => modelTransforms.Push(xform);
+
+        public void PopModelTransform() => modelTransforms.Pop();
+
+        public void DrawBrepWires(Brep brep, Color color) => Record("BrepWires", brep, color);
 
         public void DrawMeshWires(Mesh mesh, Color color) => Record("MeshWires", mesh, color);
 
@@ -92,7 +100,7 @@ namespace Rhino.Display
         {
             if (geometry != null)
             {
-                Drawn.Add(new Drawn(kind, geometry, color, Transform.Identity));
+                Drawn.Add(new Drawn(kind, geometry, color, modelTransforms.Count > 0 ? modelTransforms.Peek() : Transform.Identity));
             }
         }
     }

@@ -16,6 +16,8 @@ namespace Rhino.Display
         internal string Name { get; }
 
         public RhinoViewport ActiveViewport { get; }
+
+        public RhinoViewport MainViewport => ActiveViewport;
     }
 
     public class RhinoViewport
@@ -53,7 +55,7 @@ namespace Rhino.DocObjects.Tables
         }
 
         /// <summary>The Perspective view.</summary>
-        internal RhinoView ActiveView => views[3];
+        public RhinoView ActiveView => views[3];
 
         /// <summary>What the enabled conduits drew at the last redraw.</summary>
         internal DisplayPipeline LastDrawn { get; private set; } = new DisplayPipeline();

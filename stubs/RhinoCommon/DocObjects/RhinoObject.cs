@@ -68,6 +68,8 @@ namespace Rhino.DocObjects
         {
             Mesh => ObjectType.Mesh,
             Curve => ObjectType.Curve,
+            Brep => ObjectType.Brep,
+            Surface => ObjectType.Surface,
             InstanceReferenceGeometry => ObjectType.InstanceReference,
             _ => ObjectType.None,
         };

@@ -43,6 +43,7 @@ namespace Rhino.UI
         private static readonly Dictionary<string, object> clipboardValues = new Dictionary<string, object>();
         private readonly Dictionary<string, object> ownValues = new Dictionary<string, object>();
         private Eto.Widget widget;
+        private bool isOpen;
 
         private Dictionary<string, object> values => this is Clipboard.IHandler ? clipboardValues : ownValues;
 
@@ -75,16 +76,31 @@ namespace Rhino.UI
             {
                 case "Show":
                 case "ShowModal":
+                    isOpen = true;
                     Raise("OnShown", EventArgs.Empty);
                     return null;
                 case "Close":
+                    // A window that is closing or closed does not close again.
+                    if (!isOpen)
+                    {
+                        return null;
+                    }
+
+                    isOpen = false;
                     var closing = new CancelEventArgs();
                     Raise("OnClosing", closing);
-                    if (!closing.Cancel)
+                    if (closing.Cancel)
+                    {
+                        isOpen = true;
+                    }
+                    else
                     {
                         Raise("OnClosed", EventArgs.Empty);
                     }
 
+                    return null;
+                case "Focus":
+                    Raise("OnGotFocus", EventArgs.Empty);
                     return null;
                 case "Invoke":
                 case "AsyncInvoke":
