@@ -19,6 +19,18 @@ namespace Rhino
 
         public static RhinoDoc ActiveDoc => activeDoc ??= new RhinoDoc();
 
+        public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
+        public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
+        public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
+        public static event EventHandler<RhinoObjectSelectionEventArgs> DeselectObjects;
+        public static event EventHandler<RhinoDeselectAllObjectsEventArgs> DeselectAllObjects;
+
+        internal void RaiseAdd(RhinoObject obj) => AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs(obj));
+
+        internal void RaiseDelete(RhinoObject obj) => DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(obj));
+
+        internal void RaiseDeselectAll() => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs());
+
         public ObjectTable Objects { get; }
 
         public ViewTable Views { get; }

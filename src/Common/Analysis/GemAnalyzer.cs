@@ -301,8 +301,20 @@ namespace LorleLix.Common.Analysis
     internal class GemInfo
     {
         public Point3d Origin { get; }
+        /// <summary>
+        /// The same point as Origin.
+        /// </summary>
+        public Point3d Center => Origin;
         public Vector3d Normal { get; }
         public double Diameter { get; }
+        /// <summary>
+        /// The clearance kept free around the gem; zero for placeholder circles.
+        /// </summary>
+        public double OffsetRadius { get; }
+        /// <summary>
+        /// The document object that shows this gem or circle, when there is one.
+        /// </summary>
+        public Guid? GemMeshId { get; set; }
         public double Radius => Diameter / 2.0;
         public double Depth { get; }
         public double DepthUp { get; }
@@ -319,6 +331,14 @@ namespace LorleLix.Common.Analysis
             Depth = depth;
             DepthUp = depthUp;
             DepthDown = depthDown;
+        }
+
+        public GemInfo(Point3d origin, Vector3d normal, double diameter, double offsetRadius)
+        {
+            Origin = origin;
+            Normal = normal;
+            Diameter = diameter;
+            OffsetRadius = offsetRadius;
         }
     }
 }

@@ -23,6 +23,16 @@ public sealed class OsnapConstraintContext : IDisposable
         this.subdConstraintBrep = subdConstraintBrep;
     }
 
+    /// <summary>
+    /// Takes the picked object's type; a SubD gets its brep form, which the context then owns.
+    /// </summary>
+    public static OsnapConstraintContext Create(ObjRef objRef)
+    {
+        var selectedObjectType = objRef.Object().ObjectType;
+        var subdConstraintBrep = selectedObjectType == ObjectType.SubD ? objRef.SubD()?.ToBrep() : null;
+        return new OsnapConstraintContext(selectedObjectType, subdConstraintBrep);
+    }
+
     public void ApplyTo(GetPoint picker, ObjRef objRef)
     {
         switch (SelectedObjectType)

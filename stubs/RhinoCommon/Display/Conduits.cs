@@ -96,6 +96,8 @@ namespace Rhino.Display
 
         public void DrawCurve(Curve curve, Color color) => Record("Curve", curve, color);
 
+        public void DrawCircle(Circle circle, Color color) => Record("Circle", circle, color);
+
         private void Record(string kind, object geometry, Color color)
         {
             if (geometry != null)

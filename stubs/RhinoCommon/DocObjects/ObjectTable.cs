@@ -22,6 +22,7 @@ namespace Rhino.DocObjects.Tables
         internal RhinoObject AddObject(RhinoObject obj)
         {
             objects.Add(obj);
+            doc.RaiseAdd(obj);
             return obj;
         }
 
@@ -50,7 +51,25 @@ namespace Rhino.DocObjects.Tables
 
             obj.IsDeleted = true;
             obj.IsSelected = false;
+            doc.RaiseDelete(obj);
             return true;
+        }
+
+        public bool Delete(ObjRef objref, bool quiet) => Delete(objref.ObjectId, quiet);
+
+        public Guid AddCircle(Circle circle) => Add(circle.ToNurbsCurve());
+
+        /// <summary>Deselects every object; returns how many were selected.</summary>
+        public int UnselectAll()
+        {
+            var selected = Live.Where(o => o.IsSelected).ToList();
+            selected.ForEach(o => o.IsSelected = false);
+            if (selected.Count > 0)
+            {
+                doc.RaiseDeselectAll();
+            }
+
+            return selected.Count;
         }
 
         /// <summary>Transforms a copy of the geometry; replacing keeps the object's id.</summary>

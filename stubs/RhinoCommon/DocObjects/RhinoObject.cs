@@ -39,6 +39,24 @@ namespace Rhino.DocObjects
         public ObjectMaterialSource MaterialSource { get; set; }
     }
 
+    public class RhinoObjectEventArgs : EventArgs
+    {
+        internal RhinoObjectEventArgs(RhinoObject theObject)
+        {
+            TheObject = theObject;
+        }
+
+        public RhinoObject TheObject { get; }
+    }
+
+    public class RhinoObjectSelectionEventArgs : EventArgs
+    {
+    }
+
+    public class RhinoDeselectAllObjectsEventArgs : EventArgs
+    {
+    }
+
     public class RhinoObject
     {
         internal RhinoObject(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes)
@@ -70,6 +88,7 @@ namespace Rhino.DocObjects
             Curve => ObjectType.Curve,
             Brep => ObjectType.Brep,
             Surface => ObjectType.Surface,
+            SubD => ObjectType.SubD,
             InstanceReferenceGeometry => ObjectType.InstanceReference,
             _ => ObjectType.None,
         };
@@ -90,13 +109,40 @@ namespace Rhino.DocObjects
     {
         private readonly RhinoObject rhinoObject;
 
-        internal ObjRef(RhinoObject rhinoObject)
+        public ObjRef(RhinoObject rhinoObject)
         {
             this.rhinoObject = rhinoObject;
         }
 
+        public ObjRef(RhinoDoc doc, Guid id)
+            : this(doc.Objects.FindId(id))
+        {
+        }
+
+        public Guid ObjectId => rhinoObject?.Id ?? Guid.Empty;
+
         public RhinoObject Object() => rhinoObject;
 
         public GeometryBase Geometry() => rhinoObject?.Geometry;
+
+        public Mesh Mesh() => Geometry() as Mesh;
+
+        public SubD SubD() => Geometry() as SubD;
+
+        /// <summary>The surface, or the one face of a single-face brep.</summary>
+        public Surface Surface() => Geometry() switch
+        {
+            Surface surface => surface,
+            Brep { faces.Count: 1 } brep => brep.faces[0].Surface,
+            _ => null,
+        };
+
+        /// <summary>The brep, or a surface as a brep.</summary>
+        public Brep Brep() => Geometry() switch
+        {
+            Brep brep => brep,
+            Surface surface => surface.ToBrep(),
+            _ => null,
+        };
     }
 }

@@ -7,9 +7,9 @@ namespace Rhino.Geometry
         public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
         public Point3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
 
-        public double X { get; internal set; }
-        public double Y { get; internal set; }
-        public double Z { get; internal set; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Z { get; set; }
 
         public static Point3d Origin => new Point3d(0, 0, 0);
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
@@ -39,9 +39,9 @@ namespace Rhino.Geometry
         public Vector3d(Point3d point) : this(point.X, point.Y, point.Z) { }
         public Vector3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
 
-        public double X { get; internal set; }
-        public double Y { get; internal set; }
-        public double Z { get; internal set; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Z { get; set; }
 
         public static Vector3d Zero => new Vector3d(0, 0, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);

@@ -81,7 +81,7 @@ namespace Rhino.Input.Custom
         public bool GroupSelect { get; set; }
         public bool SubObjectSelect { get; set; }
         public bool DeselectAllBeforePostSelect { get; set; }
-        internal ObjectType GeometryFilter { get; set; } = ObjectType.AnyObject;
+        public ObjectType GeometryFilter { internal get; set; } = ObjectType.AnyObject;
 
         public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) => preSelect = enable;
 
@@ -118,6 +118,12 @@ namespace Rhino.Input.Custom
         }
 
         public ObjRef[] Objects() => picked.ToArray();
+
+        public ObjRef Object(int index) => picked[index];
+
+        public int ObjectCount => picked.Count;
+
+        public GetResult Get() => GetMultiple(1, 1);
 
         /// <summary>The objects named by ids or 1-based positions, or null when one is unknown or filtered out.</summary>
         internal List<RhinoObject> Resolve(RhinoDoc doc, string line)

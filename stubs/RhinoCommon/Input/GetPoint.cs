@@ -10,6 +10,26 @@ namespace Rhino.Input.Custom
     {
         private Func<Point3d, Point3d> constraint = p => p;
 
+        public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
+
+        public bool Constrain(Surface surface, bool allowPickingPointOffObject)
+        {
+            constraint = p => surface.ClosestPoint(p, out var u, out var v) ? surface.PointAt(u, v) : p;
+            return true;
+        }
+
+        public bool Constrain(Brep brep, int wireDensity, int faceIndex, bool allowPickingPointOffObject)
+        {
+            constraint = brep.ClosestPoint;
+            return true;
+        }
+
+        public bool Constrain(Mesh mesh, bool allowPickingPointOffObject)
+        {
+            constraint = mesh.ClosestPoint;
+            return true;
+        }
+
         public bool ConstrainToConstructionPlane(bool throughBasePoint)
         {
             var plane = View().ActiveViewport.ConstructionPlane();
@@ -29,8 +49,19 @@ namespace Rhino.Input.Custom
                 }
 
                 PickedPoint = constraint(new Point3d(values[0], values[1], values.Count == 3 ? values[2] : 0));
+                DynamicDraw?.Invoke(this, new GetPointDrawEventArgs(PickedPoint));
                 return GetResult.Point;
             });
         }
+    }
+
+    public class GetPointDrawEventArgs : EventArgs
+    {
+        internal GetPointDrawEventArgs(Point3d currentPoint)
+        {
+            CurrentPoint = currentPoint;
+        }
+
+        public Point3d CurrentPoint { get; }
     }
 }
