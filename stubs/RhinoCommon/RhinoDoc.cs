@@ -7,11 +7,13 @@ namespace Rhino
     public sealed class RhinoDoc
     {
         private static RhinoDoc activeDoc;
+        private static uint lastSerialNumber;
         private uint lastUndoRecord;
         private uint openUndoRecord;
 
         private RhinoDoc()
         {
+            RuntimeSerialNumber = ++lastSerialNumber;
             Objects = new ObjectTable(this);
             Views = new ViewTable(this);
             InstanceDefinitions = new InstanceDefinitionTable(this);
@@ -24,6 +26,11 @@ namespace Rhino
         public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
         public static event EventHandler<RhinoObjectSelectionEventArgs> DeselectObjects;
         public static event EventHandler<RhinoDeselectAllObjectsEventArgs> DeselectAllObjects;
+        public static event EventHandler<RhinoReplaceObjectEventArgs> ReplaceRhinoObject;
+
+        public uint RuntimeSerialNumber { get; }
+
+        internal void RaiseReplace() => ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(this));
 
         internal void RaiseAdd(RhinoObject obj) => AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs(obj));
 

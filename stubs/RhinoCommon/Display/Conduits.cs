@@ -74,7 +74,18 @@ namespace Rhino.Display
 
         public DisplayPipeline Display { get; }
 
-        internal RhinoViewport Viewport { get; }
+        public RhinoViewport Viewport { get; }
+    }
+
+    public class DisplayMaterial
+    {
+        public Color Emission { internal get; set; }
+
+        public double Transparency { internal get; set; }
+    }
+
+    public class DisplayPipelineAttributes
+    {
     }
 
     /// <summary>One thing a conduit drew: what kind, the geometry, its colour, and the model transform in force.</summary>
@@ -97,6 +108,8 @@ namespace Rhino.Display
         public void DrawCurve(Curve curve, Color color) => Record("Curve", curve, color);
 
         public void DrawCircle(Circle circle, Color color) => Record("Circle", circle, color);
+
+        public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) => Record("MeshShaded", mesh, material?.Emission ?? Color.Empty);
 
         private void Record(string kind, object geometry, Color color)
         {

@@ -88,6 +88,7 @@ namespace Rhino.DocObjects.Tables
             }
 
             obj.Geometry = geometry;
+            doc.RaiseReplace();
             return obj.Id;
         }
 

@@ -1,5 +1,8 @@
 // Stand-in for the CAD host's SDK: document objects, their attributes and references to them.
+using Rhino.Display;
 using Rhino.Geometry;
+using Rhino.PlugIns;
+using Rhino.Render.CustomRenderMeshes;
 
 namespace Rhino.DocObjects
 {
@@ -49,6 +52,23 @@ namespace Rhino.DocObjects
         public RhinoObject TheObject { get; }
     }
 
+    public class RhinoReplaceObjectEventArgs : EventArgs
+    {
+        internal RhinoReplaceObjectEventArgs(RhinoDoc document)
+        {
+            Document = document;
+        }
+
+        public RhinoDoc Document { get; }
+    }
+
+    public sealed class ViewportInfo
+    {
+        public ViewportInfo(RhinoViewport rhinoViewport)
+        {
+        }
+    }
+
     public class RhinoObjectSelectionEventArgs : EventArgs
     {
     }
@@ -67,7 +87,7 @@ namespace Rhino.DocObjects
             Attributes = attributes ?? new ObjectAttributes();
         }
 
-        internal RhinoDoc Document { get; }
+        public RhinoDoc Document { get; }
         public Guid Id { get; }
         public GeometryBase Geometry { get; internal set; }
         public ObjectAttributes Attributes { get; internal set; }
@@ -76,6 +96,18 @@ namespace Rhino.DocObjects
         internal bool IsSelected { get; set; }
 
         public ObjectType ObjectType => TypeOf(Geometry);
+
+        /// <summary>The meshes the object renders with: a mesh itself, a brep's meshes, none for other geometry.</summary>
+        public RenderMeshes RenderMeshes(MeshType mt, ViewportInfo vp, List<InstanceObject> ancestry, ref RenderMeshProvider.Flags flags, PlugIn plugin, DisplayPipelineAttributes attrs)
+        {
+            var meshes = Geometry switch
+            {
+                Mesh mesh => new[] { mesh },
+                Brep brep => Rhino.Geometry.Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh),
+                _ => Array.Empty<Mesh>(),
+            };
+            return new RenderMeshes(meshes.Select(m => new Instance(m)).ToList());
+        }
 
         internal static RhinoObject Create(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes) =>
             geometry is InstanceReferenceGeometry reference
@@ -144,5 +176,44 @@ namespace Rhino.DocObjects
             Surface surface => surface.ToBrep(),
             _ => null,
         };
+    }
+}
+
+namespace Rhino.Render.CustomRenderMeshes
+{
+    using System.Collections;
+    using Rhino.Geometry;
+
+    public abstract class RenderMeshProvider
+    {
+        [Flags]
+        public enum Flags
+        {
+            None = 0,
+        }
+    }
+
+    public class Instance
+    {
+        internal Instance(Mesh mesh)
+        {
+            Mesh = mesh;
+        }
+
+        public Mesh Mesh { get; }
+    }
+
+    public class RenderMeshes : IEnumerable<Instance>
+    {
+        private readonly List<Instance> instances;
+
+        internal RenderMeshes(List<Instance> instances)
+        {
+            this.instances = instances;
+        }
+
+        public IEnumerator<Instance> GetEnumerator() => instances.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

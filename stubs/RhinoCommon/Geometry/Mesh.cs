@@ -26,6 +26,11 @@ namespace Rhino.Geometry
         internal double[] Weights { get; }
     }
 
+    public class MeshingParameters
+    {
+        public static MeshingParameters FastRenderMesh => new MeshingParameters();
+    }
+
     public class Mesh : GeometryBase
     {
         internal readonly List<Point3d> points = new List<Point3d>();
@@ -71,6 +76,29 @@ namespace Rhino.Geometry
         }
 
         public Mesh DuplicateMesh() => (Mesh)Duplicate();
+
+        /// <summary>One mesh per face, a quad for each patch of the face's grid.</summary>
+        public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) =>
+            brep.faces.Select(face =>
+            {
+                var mesh = new Mesh();
+                var grid = face.Surface.Grid;
+                foreach (var row in grid)
+                {
+                    mesh.points.AddRange(row);
+                }
+
+                var columns = grid[0].Length;
+                for (int j = 0; j + 1 < grid.Count; j++)
+                {
+                    for (int i = 0; i + 1 < columns; i++)
+                    {
+                        mesh.Faces.AddFace(j * columns + i, j * columns + i + 1, (j + 1) * columns + i + 1, (j + 1) * columns + i);
+                    }
+                }
+
+                return mesh;
+            }).ToArray();
 
         public bool Compact()
         {
