@@ -33,10 +33,19 @@ namespace Rhino.DocObjects.Tables
                 return Guid.Empty;
             }
 
-            return AddObject(RhinoObject.Create(doc, Guid.NewGuid(), geometry.Duplicate(), attributes)).Id;
+            var copy = geometry.Duplicate();
+            // As the host does, a mesh added without vertex normals gets them.
+            if (copy is Mesh mesh && mesh.Normals.Count != mesh.Vertices.Count)
+            {
+                mesh.Normals.ComputeNormals();
+            }
+
+            return AddObject(RhinoObject.Create(doc, Guid.NewGuid(), copy, attributes)).Id;
         }
 
         public Guid Add(GeometryBase geometry) => AddGeometry(geometry, null);
+
+        public Guid AddBrep(Brep brep) => AddGeometry(brep, null);
 
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform) =>
             AddGeometry(new InstanceReferenceGeometry(doc.InstanceDefinitions[instanceDefinitionIndex], instanceXform), null);

@@ -115,6 +115,27 @@ namespace Rhino.Geometry
         }
 
         internal Surface Surface { get; }
+
+        public Surface UnderlyingSurface() => Surface;
+    }
+
+    public enum LoftType
+    {
+        Normal = 0,
+        Loose = 1,
+        Tight = 2,
+        Straight = 3,
+    }
+
+    public enum PipeCapMode
+    {
+        None = 0,
+        Flat = 1,
+        Round = 2,
+    }
+
+    public struct ComponentIndex
+    {
     }
 
     public class Brep : GeometryBase
@@ -131,6 +152,205 @@ namespace Rhino.Geometry
             faces.SelectMany(f => f.Surface.Triangles()).Select(t => (t.a, t.b, t.c));
 
         public BrepSurfaceList Surfaces => new BrepSurfaceList(faces.Select(f => f.Surface).ToList());
+
+        public BrepFaceList Faces => new BrepFaceList(faces);
+
+        /// <summary>Whether every edge of the faces' patches is shared by exactly two of them.</summary>
+        public bool IsSolid => NakedEdges().Count == 0 && faces.Count > 0;
+
+        public Brep DuplicateBrep() => (Brep)Duplicate();
+
+        public void Append(Brep other) => faces.AddRange(other.faces.Select(f => new BrepFace((Surface)f.Surface.Duplicate())));
+
+        public void Compact()
+        {
+        }
+
+        /// <summary>Faces here meet by position alone, so there are no separate edges to join.</summary>
+        public int JoinNakedEdges(double tolerance) => 0;
+
+        public bool ClosestPoint(Point3d testPoint, out Point3d closestPoint, out ComponentIndex ci, out double s, out double t, double maximumDistance, out Vector3d normal)
+        {
+            ci = default;
+            var best = faces.Select(f => (face: f, found: f.Surface.ClosestPoint(testPoint, out var u, out var v), u, v))
+                .Select(x => (x.face, x.u, x.v, point: x.face.Surface.PointAt(x.u, x.v)))
+                .OrderBy(x => x.point.DistanceToSquared(testPoint))
+                .FirstOrDefault();
+            closestPoint = best.face == null ? Point3d.Unset : best.point;
+            (s, t) = (best.u, best.v);
+            normal = best.face == null ? Vector3d.Unset : best.face.Surface.NormalAt(best.u, best.v);
+            return best.face != null && (maximumDistance <= 0 || closestPoint.DistanceTo(testPoint) <= maximumDistance);
+        }
+
+        /// <summary>A grid through the curves, each sampled at the same parameters, with the start and end points as rows of their own.</summary>
+        public static Brep[] CreateFromLoft(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed)
+        {
+            var rows = curves.Select(c => Enumerable.Range(0, LoftSamples + 1).Select(i => c.PointAt(c.Domain.ParameterAt((double)i / LoftSamples))).ToArray()).ToList();
+            if (rows.Count == 0)
+            {
+                return Array.Empty<Brep>();
+            }
+
+            if (start.IsValid)
+            {
+                rows.Insert(0, Enumerable.Repeat(start, LoftSamples + 1).ToArray());
+            }
+
+            if (end.IsValid)
+            {
+                rows.Add(Enumerable.Repeat(end, LoftSamples + 1).ToArray());
+            }
+
+            return rows.Count < 2 ? Array.Empty<Brep>() : new[] { new Brep(new[] { new NurbsSurface(rows.ToArray()) }) };
+        }
+
+        /// <summary>Puts the faces of all the breps into one.</summary>
+        public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
+        {
+            var joined = new Brep(Array.Empty<Surface>());
+            foreach (var brep in brepsToJoin.Where(b => b != null))
+            {
+                joined.Append(brep);
+            }
+
+            return joined.faces.Count == 0 ? Array.Empty<Brep>() : new[] { joined };
+        }
+
+        /// <summary>Closes each planar loop of open edges with a fan; null when no loop is planar.</summary>
+        public Brep CapPlanarHoles(double tolerance)
+        {
+            var capped = DuplicateBrep();
+            var added = 0;
+            foreach (var loop in Loops(NakedEdges()))
+            {
+                var centre = new Point3d(loop.Average(p => p.X), loop.Average(p => p.Y), loop.Average(p => p.Z));
+                var normal = Vector3d.Zero;
+                for (int i = 0; i + 1 < loop.Count; i++)
+                {
+                    normal += Vector3d.Cross(loop[i] - centre, loop[i + 1] - centre);
+                }
+
+                var plane = new Plane(centre, normal);
+                if (!normal.Unitize() || loop.Any(p => Math.Abs((p - centre) * plane.ZAxis) > tolerance))
+                {
+                    continue;
+                }
+
+                // The cap runs the loop the other way round, so it faces like its neighbours.
+                var rim = Enumerable.Reverse(loop).ToArray();
+                capped.faces.Add(new BrepFace(new NurbsSurface(new[] { rim, rim.Select(_ => centre).ToArray() })));
+                added++;
+            }
+
+            return added == 0 ? null : capped;
+        }
+
+        /// <summary>A tube of circles along the sampled rail, then its end cap and its start cap.</summary>
+        public static Brep[] CreatePipe(Curve rail, double radius, bool localBlending, PipeCapMode cap, bool fitRail, double absoluteTolerance, double angleToleranceRadians)
+        {
+            if (rail == null || radius <= 0)
+            {
+                return Array.Empty<Brep>();
+            }
+
+            var domain = rail.Domain;
+            var along = Enumerable.Range(0, PipeSamples + 1).Select(i => domain.ParameterAt((double)i / PipeSamples)).ToList();
+            var startTangent = rail.TangentAt(domain.T0);
+            var side = startTangent.Perpendicular();
+            Point3d[] Ring(Point3d centre, Vector3d tangent, double r)
+            {
+                var x = (side - tangent * (side * tangent)).Unit();
+                var y = Vector3d.Cross(tangent, x);
+                return Enumerable.Range(0, PipeSamples + 1)
+                    .Select(i => centre + x * (r * Math.Cos(2 * Math.PI * i / PipeSamples)) + y * (r * Math.Sin(2 * Math.PI * i / PipeSamples)))
+                    .ToArray();
+            }
+
+            Point3d[][] Cap(Point3d centre, Vector3d outward)
+            {
+                if (cap == PipeCapMode.Round)
+                {
+                    return Enumerable.Range(0, PipeSamples / 4 + 1).Select(k =>
+                    {
+                        var angle = Math.PI / 2 * k / (PipeSamples / 4);
+                        return Ring(centre + outward * (radius * Math.Sin(angle)), outward, radius * Math.Cos(angle));
+                    }).ToArray();
+                }
+
+                var ring = Ring(centre, outward, radius);
+                return new[] { ring, ring.Select(_ => centre).ToArray() };
+            }
+
+            var tube = along.Select(t => Ring(rail.PointAt(t), rail.TangentAt(t), radius)).ToArray();
+            var surfaces = new List<Surface> { new NurbsSurface(tube) };
+            if (cap != PipeCapMode.None)
+            {
+                var endTangent = rail.TangentAt(domain.T1);
+                surfaces.Add(new NurbsSurface(Cap(rail.PointAt(domain.T1), endTangent)));
+                // The start cap's rows run towards the tube, so it faces like the tube.
+                surfaces.Add(new NurbsSurface(Cap(rail.PointAt(domain.T0), startTangent * -1).Reverse().ToArray()));
+            }
+
+            return new[] { new Brep(surfaces) };
+        }
+
+        private const int LoftSamples = 96;
+        private const int PipeSamples = 48;
+
+        /// <summary>The directed edges of the patches that no other patch shares, by position.</summary>
+        internal List<(Point3d a, Point3d b)> NakedEdges()
+        {
+            var edges = new Dictionary<((long, long, long), (long, long, long)), (int count, Point3d a, Point3d b)>();
+            foreach (var (a, b, c) in Triangles())
+            {
+                foreach (var (p, q) in new[] { (a, b), (b, c), (c, a) })
+                {
+                    var (kp, kq) = (Mesh.PositionKey(p), Mesh.PositionKey(q));
+                    if (kp == kq)
+                    {
+                        continue;
+                    }
+
+                    var key = kp.CompareTo(kq) < 0 ? (kp, kq) : (kq, kp);
+                    edges[key] = edges.TryGetValue(key, out var found) ? (found.count + 1, found.a, found.b) : (1, p, q);
+                }
+            }
+
+            return edges.Values.Where(e => e.count == 1).Select(e => (e.a, e.b)).ToList();
+        }
+
+        /// <summary>Follows directed edges head to tail into closed loops; a loop repeats its first point.</summary>
+        private static List<List<Point3d>> Loops(List<(Point3d a, Point3d b)> edges)
+        {
+            var next = new Dictionary<(long, long, long), (Point3d a, Point3d b)>();
+            foreach (var e in edges)
+            {
+                next[Mesh.PositionKey(e.a)] = e;
+            }
+
+            var loops = new List<List<Point3d>>();
+            while (next.Count > 0)
+            {
+                var first = next.First().Value;
+                var loop = new List<Point3d> { first.a };
+                var current = first;
+                while (next.Remove(Mesh.PositionKey(current.a)))
+                {
+                    loop.Add(current.b);
+                    if (!next.TryGetValue(Mesh.PositionKey(current.b), out current))
+                    {
+                        break;
+                    }
+                }
+
+                if (Mesh.PositionKey(loop[0]) == Mesh.PositionKey(loop[^1]) && loop.Count > 3)
+                {
+                    loops.Add(loop);
+                }
+            }
+
+            return loops;
+        }
 
         public Point3d ClosestPoint(Point3d testPoint) =>
             faces.Select(f => f.Surface.ClosestPoint(testPoint, out var u, out var v) ? f.Surface.PointAt(u, v) : Point3d.Unset)
@@ -176,6 +396,20 @@ namespace Rhino.Geometry
 
 namespace Rhino.Geometry.Collections
 {
+    public class BrepFaceList
+    {
+        private readonly List<BrepFace> faces;
+
+        internal BrepFaceList(List<BrepFace> faces)
+        {
+            this.faces = faces;
+        }
+
+        public BrepFace this[int index] => faces[index];
+
+        public void RemoveAt(int faceIndex) => faces.RemoveAt(faceIndex);
+    }
+
     public class BrepSurfaceList : IEnumerable<Surface>
     {
         private readonly List<Surface> surfaces;

@@ -106,7 +106,7 @@ namespace Rhino.Geometry
             return true;
         }
 
-        /// <summary>Gives faces meeting at a crease sharper than the angle their own copies of the shared vertices.</summary>
+        /// <summary>Gives faces meeting at a crease sharper than the angle their own copies of the shared vertices, and computes the vertex normals.</summary>
         public void Unweld(double angleTolerance, bool compactRequired)
         {
             var topo = TopologyIds();
@@ -158,8 +158,9 @@ namespace Rhino.Geometry
             points.AddRange(newPoints);
             faces.Clear();
             faces.AddRange(corners);
-            normals.Clear();
             ngons.Clear();
+            // As in the host, the vertex normals follow the new creases.
+            Normals.ComputeNormals();
         }
 
         /// <summary>Merges coincident vertices, keeping creases sharper than the angle split.</summary>
