@@ -44,6 +44,9 @@ namespace Rhino
 
         public InstanceDefinitionTable InstanceDefinitions { get; }
 
+        /// <summary>The model is in millimetres with an absolute tolerance of 0.001.</summary>
+        public double ModelAbsoluteTolerance => 0.001;
+
         public ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes();
 
         public uint BeginUndoRecord(string description)

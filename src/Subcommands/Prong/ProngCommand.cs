@@ -328,8 +328,8 @@ namespace LorleLix.Subcommands.Prong
             {
                 GetPoint gp = new GetPoint();
                 gp.SetCommandPrompt(StringLocalizer.Localize("{SelectPoint}"));
-                // Accepting "nothing" is what lets a plain click come back as GetResult.Nothing
-                // with a valid point. A bare Enter gives an invalid point.
+                // A click comes back as GetResult.Point. Accepting "nothing" lets a bare Enter
+                // come back as GetResult.Nothing with an invalid point, which the loop refuses.
                 gp.AcceptNothing(true);
                 osnapContext.ApplyTo(gp, surfaceObjRef);
                 gp.DynamicDraw += (sender, e) =>
@@ -397,7 +397,7 @@ namespace LorleLix.Subcommands.Prong
                     if (!dialogActive || !IsRunning)
                         break;
 
-                    if (rc == GetResult.Nothing)
+                    if (rc == GetResult.Point || rc == GetResult.Nothing)
                     {
                         if (!gp.Point().IsValid)
                         {

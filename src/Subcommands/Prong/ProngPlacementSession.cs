@@ -87,7 +87,7 @@ namespace LorleLix.Subcommands.Prong
                     if (!dialogActive || !isCommandRunning())
                         break;
 
-                    if (rc == GetResult.Nothing)
+                    if (rc == GetResult.Point || rc == GetResult.Nothing)
                     {
                         Point3d point = gp.Point();
                         if (!point.IsValid)

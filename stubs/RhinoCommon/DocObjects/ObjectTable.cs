@@ -47,6 +47,26 @@ namespace Rhino.DocObjects.Tables
 
         public Guid AddBrep(Brep brep) => AddGeometry(brep, null);
 
+        public Guid Add(GeometryBase geometry, ObjectAttributes attributes) => AddGeometry(geometry, attributes?.Duplicate());
+
+        public bool Hide(Guid objectId, bool ignoreLayerMode) => Hide(FindId(objectId), ignoreLayerMode);
+
+        public bool Hide(RhinoObject obj, bool ignoreLayerMode) => SetHidden(obj, true);
+
+        public bool Show(RhinoObject obj, bool ignoreLayerMode) => SetHidden(obj, false);
+
+        private static bool SetHidden(RhinoObject obj, bool hidden)
+        {
+            if (obj == null || obj.IsDeleted || obj.IsHidden == hidden)
+            {
+                return false;
+            }
+
+            obj.IsHidden = hidden;
+            obj.IsSelected = false;
+            return true;
+        }
+
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform) =>
             AddGeometry(new InstanceReferenceGeometry(doc.InstanceDefinitions[instanceDefinitionIndex], instanceXform), null);
 

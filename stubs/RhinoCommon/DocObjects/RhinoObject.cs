@@ -37,9 +37,31 @@ namespace Rhino.DocObjects
 
     public class ObjectAttributes : Runtime.CommonObject
     {
+        private readonly Dictionary<string, string> userStrings = new Dictionary<string, string>();
+
         public string Name { get; set; } = string.Empty;
         public ObjectColorSource ColorSource { get; set; }
         public ObjectMaterialSource MaterialSource { get; set; }
+
+        public string GetUserString(string key) => userStrings.TryGetValue(key, out var value) ? value : null;
+
+        public bool SetUserString(string key, string value)
+        {
+            userStrings[key] = value;
+            return true;
+        }
+
+        public ObjectAttributes Duplicate()
+        {
+            var copy = new ObjectAttributes { Name = Name, ColorSource = ColorSource, MaterialSource = MaterialSource };
+            foreach (var pair in userStrings)
+            {
+                copy.userStrings[pair.Key] = pair.Value;
+            }
+
+            copy.CopyUserDataFrom(this);
+            return copy;
+        }
     }
 
     public class RhinoObjectEventArgs : EventArgs
@@ -93,6 +115,7 @@ namespace Rhino.DocObjects
         public ObjectAttributes Attributes { get; internal set; }
         public bool IsValid => !IsDeleted && Geometry != null && Geometry.IsValid;
         internal bool IsDeleted { get; set; }
+        public bool IsHidden { get; internal set; }
         internal bool IsSelected { get; set; }
 
         public ObjectType ObjectType => TypeOf(Geometry);
@@ -131,6 +154,14 @@ namespace Rhino.DocObjects
             if (filter == ObjectType.None || filter == ObjectType.AnyObject)
             {
                 return true;
+            }
+
+            // As in the host, a brep passes the surface filter with one face and the polysurface
+            // filter with more.
+            if (Geometry is Brep brep && (filter & (ObjectType.Surface | ObjectType.PolysrfFilter)) != 0)
+            {
+                var faceCount = brep.faces.Count;
+                return (filter & ObjectType.Brep) != 0 || (faceCount == 1 ? (filter & ObjectType.Surface) != 0 : (filter & ObjectType.PolysrfFilter) != 0);
             }
 
             return (ObjectType & filter) != 0;

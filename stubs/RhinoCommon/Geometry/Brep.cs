@@ -245,7 +245,11 @@ namespace Rhino.Geometry
             return added == 0 ? null : capped;
         }
 
-        /// <summary>A tube of circles along the sampled rail, then its end cap and its start cap.</summary>
+        /// <summary>
+        /// A tube of circles along the sampled rail, then the cap where the rail starts and the cap
+        /// where it ends; the plug-in's prongs, whose rail runs from the tip down, keep the first
+        /// cap and drop the second.
+        /// </summary>
         public static Brep[] CreatePipe(Curve rail, double radius, bool localBlending, PipeCapMode cap, bool fitRail, double absoluteTolerance, double angleToleranceRadians)
         {
             if (rail == null || radius <= 0)
@@ -285,10 +289,9 @@ namespace Rhino.Geometry
             var surfaces = new List<Surface> { new NurbsSurface(tube) };
             if (cap != PipeCapMode.None)
             {
-                var endTangent = rail.TangentAt(domain.T1);
-                surfaces.Add(new NurbsSurface(Cap(rail.PointAt(domain.T1), endTangent)));
                 // The start cap's rows run towards the tube, so it faces like the tube.
                 surfaces.Add(new NurbsSurface(Cap(rail.PointAt(domain.T0), startTangent * -1).Reverse().ToArray()));
+                surfaces.Add(new NurbsSurface(Cap(rail.PointAt(domain.T1), rail.TangentAt(domain.T1))));
             }
 
             return new[] { new Brep(surfaces) };

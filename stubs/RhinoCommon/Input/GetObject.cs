@@ -91,7 +91,7 @@ namespace Rhino.Input.Custom
             var doc = RhinoDoc.ActiveDoc;
             if (preSelect)
             {
-                var selected = doc.Objects.Live.Where(o => o.IsSelected && o.Passes(GeometryFilter)).ToList();
+                var selected = doc.Objects.Live.Where(o => o.IsSelected && !o.IsHidden && o.Passes(GeometryFilter)).ToList();
                 if (selected.Count >= Math.Max(1, minimumNumber))
                 {
                     picked.AddRange(selected.Select(o => new ObjRef(o)));
@@ -142,7 +142,7 @@ namespace Rhino.Input.Custom
                     obj = live[position - 1];
                 }
 
-                if (obj == null || !obj.Passes(GeometryFilter))
+                if (obj == null || obj.IsHidden || !obj.Passes(GeometryFilter))
                 {
                     RhinoApp.WriteLine($"Not an object that can be picked here: {token}");
                     return null;
