@@ -47,6 +47,8 @@ namespace Rhino
         /// <summary>The model is in millimetres with an absolute tolerance of 0.001.</summary>
         public double ModelAbsoluteTolerance => 0.001;
 
+        public UnitSystem ModelUnitSystem => UnitSystem.Millimeters;
+
         public ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes();
 
         public uint BeginUndoRecord(string description)

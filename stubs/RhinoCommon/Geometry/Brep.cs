@@ -138,6 +138,32 @@ namespace Rhino.Geometry
     {
     }
 
+    public class VolumeMassProperties : IDisposable
+    {
+        private VolumeMassProperties(double volume)
+        {
+            Volume = volume;
+        }
+
+        public double Volume { get; }
+
+        /// <summary>The volume enclosed by the brep's faces; null when it is not closed.</summary>
+        public static VolumeMassProperties Compute(Brep brep)
+        {
+            if (brep == null || !brep.IsSolid)
+            {
+                return null;
+            }
+
+            var signed = brep.Triangles().Sum(t => new Vector3d(t.a) * Vector3d.Cross(new Vector3d(t.b), new Vector3d(t.c))) / 6;
+            return new VolumeMassProperties(Math.Abs(signed));
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
     public class Brep : GeometryBase
     {
         internal readonly List<BrepFace> faces = new List<BrepFace>();
