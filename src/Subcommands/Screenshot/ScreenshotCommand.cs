@@ -45,8 +45,10 @@ namespace LorleLix.Subcommands.Screenshot
 
             // Capture happens after both dialogs close, so they are not in the image.
             System.Drawing.Bitmap screenshot = CaptureService.CaptureAllViews(doc, settingsDialog.Config);
-            // Save without a format argument picks the image format from the file name extension.
-            screenshot.Save(saveFileDialog.FileName);
+            // The format follows the file name's extension: .jpg or .jpeg saves a JPEG, anything
+            // else a PNG.
+            var extension = System.IO.Path.GetExtension(saveFileDialog.FileName).ToLowerInvariant();
+            screenshot.Save(saveFileDialog.FileName, extension is ".jpg" or ".jpeg" ? System.Drawing.Imaging.ImageFormat.Jpeg : System.Drawing.Imaging.ImageFormat.Png);
 
             MessageBox.Show(StringLocalizer.Localize("{ScreenshotSaveSuccess}"), StringLocalizer.Localize("{ScreenshotSaveTitle}"), MessageBoxType.Information);
 

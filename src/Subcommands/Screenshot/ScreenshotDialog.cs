@@ -4,7 +4,7 @@ using Eto.Forms;
 
 namespace LorleLix.Subcommands.Screenshot
 {
-    public class ScreenshotDialog : Dialog<DialogResult>, LorleLix.Common.Settings.ISettingsDialog
+    public class ScreenshotDialog : Dialog<DialogResult>, global::LorleLix.Common.Settings.ISettingsDialog
     {
         private readonly CheckBox grid;
         private readonly CheckBox gridAxes;
@@ -63,14 +63,14 @@ namespace LorleLix.Subcommands.Screenshot
             Maximizable = false;
             Padding = new Padding(5);
 
-            Title = LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotSettingsDialogTitle}");
-            LorleLix.Common.Settings.SettingsDialogStateManager.EnableLocationMemory(this);
+            Title = global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotSettingsDialogTitle}");
+            global::LorleLix.Common.Settings.SettingsDialogStateManager.EnableLocationMemory(this);
 
             // Read-only so only the listed entries can be chosen, which keeps GetSelectedRes able
             // to parse the selection.
             resolution.ReadOnly = true;
-            resolution.Items.Add(LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotResViewport}"));
-            resolution.Items.Add(LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotResCustom}"));
+            resolution.Items.Add(global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotResViewport}"));
+            resolution.Items.Add(global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotResCustom}"));
             resolution.Items.Add("3200x2400");
             resolution.Items.Add("2048x1536");
             resolution.Items.Add("1920x1080");
@@ -83,11 +83,11 @@ namespace LorleLix.Subcommands.Screenshot
             // for this first selection.
             resolution.SelectedIndex = 0;
 
-            var cancel = new Button { Text = LorleLix.Common.Localization.StringLocalizer.Localize("{Cancel}") };
+            var cancel = new Button { Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{Cancel}") };
 
             cancel.Click += (sender, e) => Close(DialogResult.Cancel);
 
-            var ok = new Button { Text = LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotCapture}") };
+            var ok = new Button { Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotCapture}") };
 
             ok.Click += (sender, e) => Close(DialogResult.Ok);
 
@@ -119,16 +119,16 @@ namespace LorleLix.Subcommands.Screenshot
                         Spacing = new Size(5, 5),
                         Rows =
                         {
-                            new TableRow(new Label { Text = LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotDrawGrid}") }, grid),
-                            new TableRow(new Label { Text = LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotDrawGridAxes}") }, gridAxes),
-                            new TableRow(new Label { Text = LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotDrawAxes}") }, axes),
-                            new TableRow(new Label { Text = LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotTransparentBackground}") }, transparentBackground),
-                            new TableRow(new Label { Text = LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotResolution}") }, resolution),
-                            new TableRow(new Label { Text = LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotCustomWidth}") }, xRes),
-                            new TableRow(new Label { Text = LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotCustomHeight}") }, yRes)
+                            new TableRow(new Label { Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotDrawGrid}") }, grid),
+                            new TableRow(new Label { Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotDrawGridAxes}") }, gridAxes),
+                            new TableRow(new Label { Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotDrawAxes}") }, axes),
+                            new TableRow(new Label { Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotTransparentBackground}") }, transparentBackground),
+                            new TableRow(new Label { Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotResolution}") }, resolution),
+                            new TableRow(new Label { Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotCustomWidth}") }, xRes),
+                            new TableRow(new Label { Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotCustomHeight}") }, yRes)
                         }
                     },
-                    new TableRow(new Label {Text = LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotPreview}") }),
+                    new TableRow(new Label {Text = global::LorleLix.Common.Localization.StringLocalizer.Localize("{ScreenshotPreview}") }),
                     new TableRow(preview),
                     new TableLayout
                     {
@@ -142,7 +142,7 @@ namespace LorleLix.Subcommands.Screenshot
         /// <summary>
         /// Explicit interface member that forwards to the dialog's own Close with the same result.
         /// </summary>
-        void LorleLix.Common.Settings.ISettingsDialog.Close(DialogResult result)
+        void global::LorleLix.Common.Settings.ISettingsDialog.Close(DialogResult result)
         {
             Close(result);
         }

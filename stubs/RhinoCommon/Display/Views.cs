@@ -7,13 +7,18 @@ namespace Rhino.Display
 {
     public class RhinoView
     {
-        internal RhinoView(string name, Plane constructionPlane)
+        internal RhinoView(string name, Plane constructionPlane, System.Drawing.Rectangle screenRectangle)
         {
             Name = name;
-            ActiveViewport = new RhinoViewport(constructionPlane);
+            ActiveViewport = new RhinoViewport(constructionPlane, screenRectangle.Size);
+            ScreenRectangle = screenRectangle;
         }
 
         internal string Name { get; }
+
+        public bool Floating { get; internal set; }
+
+        public System.Drawing.Rectangle ScreenRectangle { get; }
 
         public RhinoViewport ActiveViewport { get; }
 
@@ -24,10 +29,13 @@ namespace Rhino.Display
     {
         private readonly Plane constructionPlane;
 
-        internal RhinoViewport(Plane constructionPlane)
+        internal RhinoViewport(Plane constructionPlane, System.Drawing.Size size)
         {
             this.constructionPlane = constructionPlane;
+            Size = size;
         }
+
+        public System.Drawing.Size Size { get; }
 
         public Plane ConstructionPlane() => constructionPlane;
     }
@@ -45,12 +53,14 @@ namespace Rhino.DocObjects.Tables
         internal ViewTable(RhinoDoc doc)
         {
             this.doc = doc;
+            // Laid out 2 by 2 in the main window, each view 800 by 600 pixels.
+            System.Drawing.Rectangle At(int column, int row) => new System.Drawing.Rectangle(8 + column * 800, 60 + row * 600, 800, 600);
             views = new List<RhinoView>
             {
-                new RhinoView("Top", Plane.WorldXY),
-                new RhinoView("Front", new Plane(Point3d.Origin, new Vector3d(1, 0, 0), new Vector3d(0, 0, 1))),
-                new RhinoView("Right", new Plane(Point3d.Origin, new Vector3d(0, 1, 0), new Vector3d(0, 0, 1))),
-                new RhinoView("Perspective", Plane.WorldXY),
+                new RhinoView("Top", Plane.WorldXY, At(0, 0)),
+                new RhinoView("Front", new Plane(Point3d.Origin, new Vector3d(1, 0, 0), new Vector3d(0, 0, 1)), At(0, 1)),
+                new RhinoView("Right", new Plane(Point3d.Origin, new Vector3d(0, 1, 0), new Vector3d(0, 0, 1)), At(1, 1)),
+                new RhinoView("Perspective", Plane.WorldXY, At(1, 0)),
             };
         }
 
