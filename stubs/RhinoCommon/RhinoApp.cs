@@ -8,6 +8,7 @@ namespace Rhino
     public static class RhinoApp
     {
         private static readonly Queue<string> typedLines = new Queue<string>();
+        private static readonly Queue<Action> idleActions = new Queue<Action>();
         private static string pendingKeystrokes = string.Empty;
 
         public static event EventHandler EscapeKeyPressed;
@@ -38,7 +39,24 @@ namespace Rhino
                 WriteLine($"Command: {name}");
             }
 
-            return Command.Run(name, RhinoDoc.ActiveDoc);
+            var found = Command.Run(name, RhinoDoc.ActiveDoc);
+            Idle();
+            return found;
+        }
+
+        /// <summary>Queues work for the next idle moment, as the host's UI loop does after a window is shown.</summary>
+        internal static void OnIdle(Action action) => idleActions.Enqueue(action);
+
+        /// <summary>
+        /// Runs the queued work. The host is idle when the command line waits for input and when a
+        /// command has returned.
+        /// </summary>
+        internal static void Idle()
+        {
+            while (idleActions.Count > 0)
+            {
+                idleActions.Dequeue()();
+            }
         }
 
         /// <summary>
@@ -48,6 +66,7 @@ namespace Rhino
         /// </summary>
         internal static string ReadLine()
         {
+            Idle();
             var line = typedLines.Count > 0 ? typedLines.Dequeue() : Console.In.ReadLine();
             if (line == null || line.Trim().Equals("Escape", StringComparison.OrdinalIgnoreCase))
             {

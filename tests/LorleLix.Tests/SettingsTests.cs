@@ -82,6 +82,7 @@ public class SettingsTests
         var changed = new List<double>();
         dialog.SettingsChanged += (_, settings) => changed.Add(settings.Length);
         dialog.Show();
+        Rhino.RhinoApp.Idle();
         var length = dialog.Children.OfType<NumericStepper>().First();
 
         length.Value = 7;

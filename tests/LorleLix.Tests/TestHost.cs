@@ -69,7 +69,10 @@ internal static class TestHost
             .GetField("settingsDialog", BindingFlags.NonPublic | BindingFlags.Instance)
             .SetValue(command, dialog);
         Type(answers);
-        return command.RunCommand(Doc, dialog);
+        var result = command.RunCommand(Doc, dialog);
+        // The host is idle again once the command returns: a modeless dialog is shown now.
+        RhinoApp.Idle();
+        return result;
     }
 
     /// <summary>Deletes every object, so a test starts from an empty document.</summary>

@@ -190,6 +190,8 @@ namespace Rhino.DocObjects
 
         public Mesh Mesh() => Geometry() as Mesh;
 
+        public Curve Curve() => Geometry() as Curve;
+
         public SubD SubD() => Geometry() as SubD;
 
         /// <summary>The surface, or the one face of a single-face brep.</summary>

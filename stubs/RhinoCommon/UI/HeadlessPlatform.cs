@@ -2,7 +2,8 @@
 // DispatchProxy class serves every handler interface of Eto.Forms. It keeps property values,
 // raises the widget's On<Property>Changed callback after a set that changes a value, raises
 // OnShown on Show and ShowModal, OnClosing then OnClosed on Close, and runs Application
-// Invoke/AsyncInvoke actions at once. File dialogs read the file name from the command line
+// Invoke/AsyncInvoke actions at once. A modeless window's OnShown is raised at the host's next
+// idle moment, a modal one's at once. File dialogs read the file name from the command line
 // (an empty line cancels); a message box writes its text to the command line and answers Ok.
 using System.ComponentModel;
 using System.Reflection;
@@ -75,6 +76,16 @@ namespace Rhino.UI
             switch (name)
             {
                 case "Show":
+                    // As in the host, a modeless window is shown once Show has returned.
+                    isOpen = true;
+                    RhinoApp.OnIdle(() =>
+                    {
+                        if (isOpen)
+                        {
+                            Raise("OnShown", EventArgs.Empty);
+                        }
+                    });
+                    return null;
                 case "ShowModal":
                     isOpen = true;
                     Raise("OnShown", EventArgs.Empty);
