@@ -53,7 +53,7 @@ public class LicensingTests
     [Fact]
     public void LicensedCommandRefusesWithTheLicenceMessage()
     {
-        var (result, output) = TestHost.Run("JTMoveToCenter", "1");
+        var (result, output) = TestHost.Run("JTMoveToCenter");
 
         Assert.Equal(Result.Cancel, result);
         Assert.Contains(StringLocalizer.Localize("{LicenseRequiredMessage}"), output);

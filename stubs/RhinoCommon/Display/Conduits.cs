@@ -31,6 +31,10 @@ namespace Rhino.Display
         {
         }
 
+        protected virtual void DrawForeground(DrawEventArgs e)
+        {
+        }
+
         protected virtual void DrawOverlay(DrawEventArgs e)
         {
         }
@@ -45,6 +49,7 @@ namespace Rhino.Display
                 conduit.CalculateBoundingBox(box);
                 conduit.CalculateBoundingBoxZoomExtents(box);
                 var args = new DrawEventArgs(pipeline, viewport);
+                conduit.DrawForeground(args);
                 conduit.DrawOverlay(args);
             }
 
@@ -102,6 +107,10 @@ namespace Rhino.Display
         public void PopModelTransform() => modelTransforms.Pop();
 
         public void DrawBrepWires(Brep brep, Color color) => Record("BrepWires", brep, color);
+
+        public void DrawPoint(Point3d point) => Record("Point", point, Color.Black);
+
+        public void DrawLine(Point3d from, Point3d to, Color color, int thickness) => Record("Line", new Line(from, to), color);
 
         public void DrawMeshWires(Mesh mesh, Color color) => Record("MeshWires", mesh, color);
 

@@ -37,6 +37,19 @@ namespace Rhino.Display
 
         public System.Drawing.Size Size { get; }
 
+        /// <summary>Model units per pixel: each view shows 80 by 60 units of its construction plane.</summary>
+        internal const double UnitsPerPixel = 0.1;
+
+        /// <summary>
+        /// The line through the pixel along the construction plane's normal; the plane's origin is
+        /// at the centre of the view and its Y axis points up the screen.
+        /// </summary>
+        public Line ClientToWorld(System.Drawing.Point clientPoint)
+        {
+            var onPlane = constructionPlane.PointAt((clientPoint.X - Size.Width / 2.0) * UnitsPerPixel, (Size.Height / 2.0 - clientPoint.Y) * UnitsPerPixel);
+            return new Line(onPlane + constructionPlane.ZAxis * 1000, onPlane + constructionPlane.ZAxis * -1000);
+        }
+
         public Plane ConstructionPlane() => constructionPlane;
     }
 }

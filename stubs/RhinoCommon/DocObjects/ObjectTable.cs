@@ -121,6 +121,8 @@ namespace Rhino.DocObjects.Tables
             return obj.Id;
         }
 
+        public Guid Transform(ObjRef objref, Transform xform, bool deleteOriginal) => Transform(objref.Object(), xform, deleteOriginal);
+
         public IEnumerator<RhinoObject> GetEnumerator() => Live.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -121,16 +121,15 @@ namespace Rhino.DocObjects
         public ObjectType ObjectType => TypeOf(Geometry);
 
         /// <summary>The meshes the object renders with: a mesh itself, a brep's meshes, none for other geometry.</summary>
-        public RenderMeshes RenderMeshes(MeshType mt, ViewportInfo vp, List<InstanceObject> ancestry, ref RenderMeshProvider.Flags flags, PlugIn plugin, DisplayPipelineAttributes attrs)
+        public Mesh[] GetMeshes(MeshType meshType) => Geometry switch
         {
-            var meshes = Geometry switch
-            {
-                Mesh mesh => new[] { mesh },
-                Brep brep => Rhino.Geometry.Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh),
-                _ => Array.Empty<Mesh>(),
-            };
-            return new RenderMeshes(meshes.Select(m => new Instance(m)).ToList());
-        }
+            Mesh mesh => new[] { mesh },
+            Brep brep => Rhino.Geometry.Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh),
+            _ => Array.Empty<Mesh>(),
+        };
+
+        public RenderMeshes RenderMeshes(MeshType mt, ViewportInfo vp, List<InstanceObject> ancestry, ref RenderMeshProvider.Flags flags, PlugIn plugin, DisplayPipelineAttributes attrs) =>
+            new RenderMeshes(GetMeshes(mt).Select(m => new Instance(m)).ToList());
 
         internal static RhinoObject Create(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes) =>
             geometry is InstanceReferenceGeometry reference

@@ -748,6 +748,21 @@ namespace Rhino.Geometry.Intersect
 {
     public static class Intersection
     {
+        /// <summary>The parameter on the line where it meets the plane; false when they are parallel.</summary>
+        public static bool LinePlane(Line line, Plane plane, out double lineParameter)
+        {
+            var direction = line.To - line.From;
+            var along = direction * plane.ZAxis;
+            lineParameter = 0;
+            if (Math.Abs(along) < 1e-12)
+            {
+                return false;
+            }
+
+            lineParameter = ((plane.Origin - line.From) * plane.ZAxis) / along;
+            return true;
+        }
+
         /// <summary>The section polylines where the plane cuts the mesh.</summary>
         public static Polyline[] MeshPlane(Mesh mesh, Plane plane)
         {

@@ -9,6 +9,29 @@ using Rhino.Geometry;
 
 namespace Rhino.Input
 {
+    public static class RhinoGet
+    {
+        public static Result GetOneObject(string prompt, bool acceptNothing, ObjectType filter, out ObjRef rhObject)
+        {
+            var result = GetMultipleObjects(prompt, acceptNothing, filter, out var picked, 1);
+            rhObject = picked?.FirstOrDefault();
+            return result;
+        }
+
+        public static Result GetMultipleObjects(string prompt, bool acceptNothing, ObjectType filter, out ObjRef[] rhObjects) =>
+            GetMultipleObjects(prompt, acceptNothing, filter, out rhObjects, 0);
+
+        private static Result GetMultipleObjects(string prompt, bool acceptNothing, ObjectType filter, out ObjRef[] rhObjects, int maximum)
+        {
+            var get = new Custom.GetObject { GeometryFilter = filter };
+            get.SetCommandPrompt(prompt);
+            get.AcceptNothing(acceptNothing);
+            var result = get.GetMultiple(1, maximum);
+            rhObjects = result == GetResult.Object ? get.Objects() : null;
+            return get.CommandResult();
+        }
+    }
+
     public enum GetResult
     {
         NoResult = 0,
