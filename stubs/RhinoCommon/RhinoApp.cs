@@ -104,7 +104,6 @@ namespace Rhino.Commands
     public enum RunMode
     {
         Interactive = 0,
-        Scripted = 1,
     }
 
     public abstract class Command
@@ -143,8 +142,6 @@ namespace Rhino.PlugIns
     public enum LoadReturnCode
     {
         Success = 1,
-        ErrorShowDialog = 0,
-        ErrorNoDialog = -1,
     }
 
     public class PlugIn

@@ -14,9 +14,6 @@ namespace Rhino
         {
             UnitSystem.Millimeters => 0.001,
             UnitSystem.Centimeters => 0.01,
-            UnitSystem.Meters => 1.0,
-            UnitSystem.Inches => 0.0254,
-            UnitSystem.Feet => 0.3048,
             _ => 1.0,
         };
     }
@@ -26,8 +23,5 @@ namespace Rhino
         None = 0,
         Millimeters = 2,
         Centimeters = 3,
-        Meters = 4,
-        Inches = 8,
-        Feet = 9,
     }
 }

@@ -59,6 +59,10 @@ namespace Rhino.Display
 
     public class CalculateBoundingBoxEventArgs : EventArgs
     {
+        internal CalculateBoundingBoxEventArgs()
+        {
+        }
+
         internal BoundingBox Box { get; private set; } = BoundingBox.Empty;
 
         public void IncludeBoundingBox(BoundingBox box)
@@ -91,6 +95,9 @@ namespace Rhino.Display
 
     public class DisplayPipelineAttributes
     {
+        internal DisplayPipelineAttributes()
+        {
+        }
     }
 
     /// <summary>One thing a conduit drew: what kind, the geometry, its colour, and the model transform in force.</summary>
@@ -99,6 +106,10 @@ namespace Rhino.Display
     public sealed class DisplayPipeline
     {
         private readonly Stack<Transform> modelTransforms = new Stack<Transform>();
+
+        internal DisplayPipeline()
+        {
+        }
 
         internal List<Drawn> Drawn { get; } = new List<Drawn>();
 

@@ -23,21 +23,22 @@ namespace Rhino.DocObjects
     public enum ObjectColorSource
     {
         ColorFromLayer = 0,
-        ColorFromObject = 1,
-        ColorFromMaterial = 2,
         ColorFromParent = 3,
     }
 
     public enum ObjectMaterialSource
     {
         MaterialFromLayer = 0,
-        MaterialFromObject = 1,
         MaterialFromParent = 3,
     }
 
     public class ObjectAttributes : Runtime.CommonObject
     {
         private readonly Dictionary<string, string> userStrings = new Dictionary<string, string>();
+
+        internal ObjectAttributes()
+        {
+        }
 
         public string Name { get; set; } = string.Empty;
         public ObjectColorSource ColorSource { get; set; }
@@ -93,10 +94,16 @@ namespace Rhino.DocObjects
 
     public class RhinoObjectSelectionEventArgs : EventArgs
     {
+        internal RhinoObjectSelectionEventArgs()
+        {
+        }
     }
 
     public class RhinoDeselectAllObjectsEventArgs : EventArgs
     {
+        internal RhinoDeselectAllObjectsEventArgs()
+        {
+        }
     }
 
     public class RhinoObject

@@ -122,8 +122,6 @@ namespace Rhino.Geometry
     public enum LoftType
     {
         Normal = 0,
-        Loose = 1,
-        Tight = 2,
         Straight = 3,
     }
 

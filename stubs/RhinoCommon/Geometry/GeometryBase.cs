@@ -29,6 +29,10 @@ namespace Rhino.Collections
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
+        internal ArchivableDictionary()
+        {
+        }
+
         public object this[string key]
         {
             get => values[key];

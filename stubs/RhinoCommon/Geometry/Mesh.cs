@@ -7,7 +7,6 @@ namespace Rhino.Geometry
 {
     public enum MeshType
     {
-        Default = 0,
         Render = 1,
     }
 
@@ -28,6 +27,10 @@ namespace Rhino.Geometry
 
     public class MeshingParameters
     {
+        internal MeshingParameters()
+        {
+        }
+
         public static MeshingParameters FastRenderMesh => new MeshingParameters();
     }
 

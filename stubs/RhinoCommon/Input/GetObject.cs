@@ -50,6 +50,10 @@ namespace Rhino.Input.Custom
         private string prompt = string.Empty;
         private bool acceptNothing;
 
+        internal GetBaseClass()
+        {
+        }
+
         internal GetResult Outcome { get; set; } = GetResult.NoResult;
 
         internal Point3d PickedPoint { get; set; } = Point3d.Unset;

@@ -38,7 +38,7 @@ namespace Rhino.UI
         }
     }
 
-    public class HeadlessHandler : DispatchProxy
+    internal class HeadlessHandler : DispatchProxy
     {
         // Every clipboard shares one store, so the clipboard keeps its text.
         private static readonly Dictionary<string, object> clipboardValues = new Dictionary<string, object>();

@@ -11,7 +11,6 @@ namespace Rhino.UI
         None = 0,
         Left = 1,
         Right = 2,
-        Middle = 4,
     }
 
     public class MouseCallbackEventArgs : CancelEventArgs
