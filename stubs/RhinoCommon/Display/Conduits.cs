@@ -8,19 +8,12 @@ namespace Rhino.Display
 {
     public abstract class DisplayConduit
     {
-        private static readonly List<DisplayConduit> enabledConduits = new List<DisplayConduit>();
+        private static readonly EnabledList<DisplayConduit> enabledConduits = new EnabledList<DisplayConduit>();
 
         public bool Enabled
         {
             get => enabledConduits.Contains(this);
-            set
-            {
-                enabledConduits.Remove(this);
-                if (value)
-                {
-                    enabledConduits.Add(this);
-                }
-            }
+            set => enabledConduits.Set(this, value);
         }
 
         protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e)
@@ -43,7 +36,7 @@ namespace Rhino.Display
         internal static DisplayPipeline DrawAll(RhinoViewport viewport)
         {
             var pipeline = new DisplayPipeline();
-            foreach (var conduit in enabledConduits.ToList())
+            foreach (var conduit in enabledConduits.Snapshot())
             {
                 var box = new CalculateBoundingBoxEventArgs();
                 conduit.CalculateBoundingBox(box);

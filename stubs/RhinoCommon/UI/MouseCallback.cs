@@ -31,19 +31,12 @@ namespace Rhino.UI
 
     public abstract class MouseCallback
     {
-        private static readonly List<MouseCallback> enabledCallbacks = new List<MouseCallback>();
+        private static readonly EnabledList<MouseCallback> enabledCallbacks = new EnabledList<MouseCallback>();
 
         public bool Enabled
         {
             get => enabledCallbacks.Contains(this);
-            set
-            {
-                enabledCallbacks.Remove(this);
-                if (value)
-                {
-                    enabledCallbacks.Add(this);
-                }
-            }
+            set => enabledCallbacks.Set(this, value);
         }
 
         protected virtual void OnMouseDown(MouseCallbackEventArgs e)
@@ -69,7 +62,7 @@ namespace Rhino.UI
         internal static bool Send(Kind kind, MouseButton button, RhinoView view, System.Drawing.Point viewportPoint)
         {
             var args = new MouseCallbackEventArgs(view, button, viewportPoint);
-            foreach (var callback in enabledCallbacks.ToList())
+            foreach (var callback in enabledCallbacks.Snapshot())
             {
                 switch (kind)
                 {
