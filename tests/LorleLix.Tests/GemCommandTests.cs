@@ -84,12 +84,16 @@ public class GemCommandTests
     }
 
     [Fact]
-    public void GemTransformRotatesThenScalesThenMoves()
+    public void AGemOnATiltedUpKeepsItsWidthLengthAndDepthAlongTheTiltedAxes()
     {
-        var xform = GemTransform.Create(new Vector3d(10, 0, 0), new Vector3d(1, 0, 0), 2, 1, 0.5);
+        var up = new Vector3d(0, -1, 1);
+        up.Unitize();
+        var generator = new GemOvalGenerator();
+        var mesh = generator.CreateGeometry(TestHost.EmptyDoc()).OfType<Mesh>().Single();
 
-        // (0,0,1) is turned onto X, scaled by 2 along X, then moved by 10.
-        AssertNear(new Vector3d(12, 0, 0), new Vector3d(xform * new Point3d(0, 0, 1)));
+        // Turning the placed gem back from up onto Z must show the asked 4 wide, 8 long, 2 deep.
+        var box = mesh.GetBoundingBox(Transform.Rotation(up, Vector3d.ZAxis, Point3d.Origin) * generator.CreateTransform(new Vector3d(10, 0, 0), up, 8, 4, 2));
+        AssertNear(new Vector3d(4, 8, 2), box.Max - box.Min);
     }
 
     internal static void AssertNear(Vector3d expected, Vector3d actual, double tolerance = 1e-6)

@@ -48,6 +48,7 @@ public class MetalWeightTests
         Assert.Equal(Result.Success, result);
         var weights = Weights(output);
         // π × 5² × 10 mm³ is 0.785 cm³; the stand-in's cylinder is a 96-sided prism, 0.07 % smaller.
+        Assert.Equal(785.4, double.Parse(Regex.Match(output, @"^Silver950, Volume (.+) mm³", RegexOptions.Multiline).Groups[1].Value), 1.0);
         Assert.Equal(0.7854 * 10.4, weights["Silver950"], 0.01);
         Assert.Equal(0.7854 * 10.3, weights["Silver925"], 0.01);
         Assert.Equal(0, weights["Platinum 950"]);

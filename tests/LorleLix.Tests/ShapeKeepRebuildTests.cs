@@ -38,6 +38,25 @@ public class ShapeKeepRebuildTests
     }
 
     [Fact]
+    public void TheSecondBuildComesCloserToTheOriginalThanTheFirst()
+    {
+        var original = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 8, 0), new Point3d(16, 8, 0) });
+        var settings = new RebuildSettings { Degree = 3, NumExtraPoints = 4 };
+        var firstBuild = NurbsCurve.Create(false, 3, CurveRebuilder.RebuildCurvePoints(original, settings, 4).Select(p => p.Point));
+
+        var rebuilt = CurveRebuilder.RebuildCurve(original, settings);
+
+        Assert.True(LargestDistance(rebuilt, original) < LargestDistance(firstBuild, original));
+    }
+
+    private static double LargestDistance(Curve curve, Curve original) => Enumerable.Range(0, 201).Max(i =>
+    {
+        var point = curve.PointAt(curve.Domain.T0 + (curve.Domain.T1 - curve.Domain.T0) * i / 200);
+        original.ClosestPoint(point, out var t);
+        return original.PointAt(t).DistanceTo(point);
+    });
+
+    [Fact]
     public void DefiningPointsIncludeTheCorner()
     {
         var points = new List<RebuiltPoint>();

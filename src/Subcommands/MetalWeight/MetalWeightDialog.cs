@@ -262,9 +262,9 @@ public class MetalWeightDialog : SettingsDialog<MetalWeightSettings>
             var gravity = row.SpecificGravityInput.Value;
             var weight = CalculateWeight(gravity);
 
-            // The format string receives material as {0}, gravity as {1} and weight as {2}; blank
-            // spacer entries produce no line.
-            yield return string.Format(StringLocalizer.Localize("{MetalWeightResultLine}"), row.Material, gravity, weight);
+            // The format string receives material as {0}, volume in mm³ as {1} and weight as {2};
+            // blank spacer entries produce no line.
+            yield return string.Format(StringLocalizer.Localize("{MetalWeightResultLine}"), row.Material, volumeCm3 * 1000, weight);
         }
     }
 

@@ -41,9 +41,9 @@ namespace LorleLix.Subcommands.ShapeKeepRebuild
 
             NurbsCurve? newCurve = null;
 
-            // Two build passes: after the first curve, control points are pulled halfway toward
-            // it, then the curve is rebuilt from the moved points. The curve returned is the
-            // second one.
+            // Two build passes: after the first curve, control points are pushed half their gap
+            // away from it, then the curve is rebuilt from the moved points. The curve returned is
+            // the second one.
             for (int pass = 0; pass < 2; pass++)
             {
                 // 4. Create the new curve from control points
@@ -81,14 +81,14 @@ namespace LorleLix.Subcommands.ShapeKeepRebuild
         /// </summary>
         private static void MinimizeDeviation(List<RebuiltPoint> points, Curve newCurve, double strength = 0.5)
         {
-            // Each point moves by strength times the gap to its closest point on the new curve;
-            // with 0.5 a gap of 2 units becomes 1.
+            // Each point moves away from its closest point on the new curve by strength times the
+            // gap, so the next curve comes toward it; with 0.5 a gap of 2 units becomes 3.
             foreach (RebuiltPoint pt in points)
             {
                 newCurve.ClosestPoint(pt.Point, out double t);
                 Point3d deviation = newCurve.PointAt(t);
 
-                pt.Point += (deviation - pt.Point) * strength;
+                pt.Point += (pt.Point - deviation) * strength;
             }
         }
 
