@@ -72,26 +72,41 @@ namespace Rhino.Geometry
                 }
             }
 
-            // Golden-section refinement around the best sample.
-            double lo = Math.Max(Domain.T0, bestT - step), hi = Math.Min(Domain.T1, bestT + step);
-            var ratio = (Math.Sqrt(5) - 1) / 2;
-            for (int i = 0; i < 80; i++)
+            // Golden-section refinement around the best sample; on a closed curve a best sample at
+            // either end of the domain is refined at both ends, since the seam joins them.
+            var refined = Refine(Math.Max(Domain.T0, bestT - step), Math.Min(Domain.T1, bestT + step));
+            if (IsClosed && (bestT == Domain.T0 || bestT == Domain.T1))
             {
-                var m1 = hi - ratio * (hi - lo);
-                var m2 = lo + ratio * (hi - lo);
-                if (PointAt(m1).DistanceToSquared(testPoint) < PointAt(m2).DistanceToSquared(testPoint))
+                var (a, b) = bestT == Domain.T0 ? Spans().Last() : Spans().First();
+                var other = bestT == Domain.T0 ? Refine(b - (b - a) / samplesPerSpan, b) : Refine(a, a + (b - a) / samplesPerSpan);
+                if (PointAt(other).DistanceToSquared(testPoint) < PointAt(refined).DistanceToSquared(testPoint))
                 {
-                    hi = m2;
-                }
-                else
-                {
-                    lo = m1;
+                    refined = other;
                 }
             }
 
-            var refined = (lo + hi) / 2;
             t = PointAt(refined).DistanceToSquared(testPoint) <= best ? refined : bestT;
             return true;
+
+            double Refine(double lo, double hi)
+            {
+                var ratio = (Math.Sqrt(5) - 1) / 2;
+                for (int i = 0; i < 80; i++)
+                {
+                    var m1 = hi - ratio * (hi - lo);
+                    var m2 = lo + ratio * (hi - lo);
+                    if (PointAt(m1).DistanceToSquared(testPoint) < PointAt(m2).DistanceToSquared(testPoint))
+                    {
+                        hi = m2;
+                    }
+                    else
+                    {
+                        lo = m1;
+                    }
+                }
+
+                return (lo + hi) / 2;
+            }
         }
 
         public double GetLength()
@@ -173,7 +188,7 @@ namespace Rhino.Geometry
 
         public Curve DuplicateCurve() => (Curve)Duplicate();
 
-        /// <summary>A clamped cubic (or lower, for few points) through the points, parameterised by chord length.</summary>
+        /// <summary>A clamped cubic (or lower, for few points) through the points, parameterised uniformly.</summary>
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree)
         {
             var pts = points.ToList();
@@ -187,7 +202,7 @@ namespace Rhino.Geometry
             var u = new double[n];
             for (int i = 1; i < n; i++)
             {
-                u[i] = u[i - 1] + Math.Max(pts[i].DistanceTo(pts[i - 1]), 1e-12);
+                u[i] = i;
             }
 
             var knotVector = new double[n + p + 1];
