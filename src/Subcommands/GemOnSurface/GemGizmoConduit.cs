@@ -71,5 +71,5 @@ class GemGizmoConduit : BaseConduit
     }
 
     private static Circle CircleOf(GemInfo gem, double offset) =>
-        new Circle(new Plane(gem.Center, gem.Normal), gem.Diameter / 2 + offset);
+        new Circle(new Plane(gem.Center, gem.Normal), gem.Radius + offset);
 }
