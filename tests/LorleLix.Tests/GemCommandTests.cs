@@ -96,6 +96,18 @@ public class GemCommandTests
         AssertNear(new Vector3d(4, 8, 2), box.Max - box.Min);
     }
 
+    [Fact]
+    public void APreviewOfAGemWithoutAGirdleDrawsItsMesh()
+    {
+        var doc = TestHost.EmptyDoc();
+        var conduit = new Subcommands.GemCreator.GemPreviewConduit { Gem = new GemModel(new GemOvalGenerator().GenerateGem().Mesh, null), Enabled = true };
+
+        doc.Views.Redraw();
+        conduit.Enabled = false;
+
+        Assert.Equal("MeshWires", Assert.Single(doc.Views.LastDrawn.Drawn).Kind);
+    }
+
     internal static void AssertNear(Vector3d expected, Vector3d actual, double tolerance = 1e-6)
     {
         Assert.True((expected - actual).SquareLength <= tolerance * tolerance, $"expected {expected}, found {actual}");

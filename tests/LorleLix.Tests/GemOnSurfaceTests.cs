@@ -40,7 +40,7 @@ public class GemOnSurfaceTests
     {
         var doc = FlatMeshDoc();
 
-        var result = TestHost.RunBehindLicence(new GemOnSurfaceCommand(), Settings(3), "1", "2,2,1", "9,9,0", "2.5,2,0", "Escape");
+        var result = TestHost.RunBehindLicence(new GemOnSurfaceCommand(), Settings(3), "1", "2,2,1", "9,9,0", "2.5,2,0", "");
 
         Assert.Equal(Result.Success, result);
         var gem = Assert.Single(Stored(doc, GemKind.Round));

@@ -114,6 +114,18 @@ public class NormalMoveTests
     }
 
     [Fact]
+    public void ARefreshMovesThePreviewMeshesWithTheObject()
+    {
+        var doc = SphereDoc();
+        var sphere = doc.Objects.First();
+        var moved = new MovedObject(new Rhino.DocObjects.ObjRef(sphere), Point3d.Origin, Vector3d.ZAxis);
+
+        moved.RefreshAfterTransform(doc, sphere.Id, PointProviders.CreateProvider(new Rhino.DocObjects.ObjRef(sphere)), Transform.Translation(0, 0, 5));
+
+        Assert.Equal(15, moved.PreviewMeshes.Single().GetBoundingBox(true).Max.Z, 6);
+    }
+
+    [Fact]
     public void CancelPutsTheObjectsBackUnmoved()
     {
         var doc = SphereDoc();

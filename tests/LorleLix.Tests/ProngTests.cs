@@ -60,6 +60,19 @@ public class ProngTests
     }
 
     [Fact]
+    public void EscapeWhileCarryingAProngShowsItAgainWhereItWas()
+    {
+        var doc = FlatSurfaceDoc();
+
+        TestHost.RunBehindLicence(new ProngCommand(), null, "1", "2,2,0", "2,2,0", "Escape");
+
+        var prong = Assert.Single(Prongs(doc));
+        var box = prong.Geometry.GetBoundingBox(true);
+        Assert.False(prong.IsHidden);
+        AssertNear(new Vector3d(2, 2, 0), new Vector3d(box.Center.X, box.Center.Y, 0), 1e-3);
+    }
+
+    [Fact]
     public void FlipProngTurnsTheProngBelowTheSurface()
     {
         var doc = FlatSurfaceDoc();

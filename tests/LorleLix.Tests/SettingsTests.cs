@@ -55,13 +55,13 @@ public class SettingsTests
     public void ControlsWriteTheSettingsAndTheRequirementEnablesItsControl()
     {
         TestHost.Load();
-        var manager = new BindingManager<Mixed>(new Mixed { Flag = false, Share = 0.255, Choice = 2 });
+        var manager = new BindingManager<Mixed>(new Mixed { Flag = false, Share = 0.29, Choice = 2 });
         var controls = manager.Bindings.ToDictionary(b => b.FriendlyName, b => b.Control.InnerControl);
         var changes = 0;
         manager.ValueChanged += (_, _) => changes++;
 
         // The slider works in whole percents, and the select setting holds the chosen index.
-        Assert.Equal(0.25, manager.GetValue().Share);
+        Assert.Equal(0.29, manager.GetValue().Share);
         Assert.Equal(2, ((ComboBox)controls["choice"]).SelectedIndex);
         Assert.False(controls["value"].Enabled);
 

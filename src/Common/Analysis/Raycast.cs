@@ -65,20 +65,23 @@ namespace LorleLix.Common.Analysis
         }
 
         /// <summary>
-        /// Uses the closest underlying surface and ignores trims. A brep with no surfaces makes
-        /// First throw.
+        /// Uses the underlying surface of the closest face and ignores trims; the normal is turned
+        /// round where the face is reversed against its surface. A brep with no faces makes First
+        /// throw.
         /// </summary>
         public Vector3d NormalAt(Point3d point)
         {
-            var leastDst = brep.Surfaces.Select(surf =>
+            var leastDst = brep.Faces.Select(face =>
             {
+                var surf = face.UnderlyingSurface();
                 surf.ClosestPoint(point, out var u, out var v);
                 var surfPt = surf.PointAt(u, v);
                 var distance = surfPt.DistanceToSquared(point);
-                return (u, v, surf, distance);
+                return (u, v, surf, face.OrientationIsReversed, distance);
             }).OrderBy(s => s.distance).First();
 
-            return leastDst.surf.NormalAt(leastDst.u, leastDst.v);
+            var normal = leastDst.surf.NormalAt(leastDst.u, leastDst.v);
+            return leastDst.OrientationIsReversed ? normal * -1 : normal;
         }
     }
 

@@ -16,7 +16,7 @@ class PreviewConduit : BaseConduit
             return;
         }
 
-        // Every geometry is drawn through this transform. The bounding boxes below ignore it.
+        // Every geometry is drawn through this transform, and the bounding boxes below take it too.
         e.Display.PushModelTransform(Transform);
 
         foreach (var geometry in Geometries)
@@ -48,7 +48,7 @@ class PreviewConduit : BaseConduit
 
         foreach (var geometry in Geometries)
         {
-            e.IncludeBoundingBox(geometry.GetBoundingBox(false));
+            e.IncludeBoundingBox(geometry.GetBoundingBox(Transform));
         }
     }
 }

@@ -127,11 +127,11 @@ public class DoubleSettingAttribute : SettingsAttributeBase
 
         stepper.MouseWheel += (sender, e) =>
         {
-            // Shift steps by 0.1 and Control steps by 0.05, whatever the precision; both are
-            // rounded to Precision afterwards.
-            double stepSize = (e.Modifiers & Keys.Shift) != 0 ? 0.1
+            // Shift steps by 0.1 and Control steps by 0.05, but never by less than the increment,
+            // so the rounding to Precision afterwards cannot take the step away.
+            double stepSize = Math.Max(increment, (e.Modifiers & Keys.Shift) != 0 ? 0.1
                 : (e.Modifiers & Keys.Control) != 0 ? 0.05
-                : increment;
+                : increment);
 
             double direction = e.Delta.Height > 0 ? 1.0 : -1.0;
             double newValue = stepper.Value + stepSize * direction;
@@ -187,17 +187,17 @@ public class PercentageSettingAttribute : SettingsAttributeBase
             throw new ArgumentException("MaxValue must be between 0 and 1");
         }
 
-        // The slider works in whole percents: a value of 0.255 becomes 25 and reads back as 0.25.
+        // The slider works in whole percents: a value of 0.254 becomes 25 and reads back as 0.25.
         var slider = new Slider()
         {
-            MinValue = (int)(MinValue * 100.0),
-            MaxValue = (int)(MaxValue * 100.0),
+            MinValue = (int)Math.Round(MinValue * 100.0),
+            MaxValue = (int)Math.Round(MaxValue * 100.0),
             TickFrequency = 10
         };
 
         var control = new BindableControl(slider, () => slider.Value / 100.0, (val) =>
         {
-            slider.Value = (int)((double)val * 100.0);
+            slider.Value = (int)Math.Round((double)val * 100.0);
         });
 
         slider.ValueChanged += (sender, e) =>

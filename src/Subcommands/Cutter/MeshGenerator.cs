@@ -59,7 +59,8 @@ internal class MeshGenerator
             ? nativeProfile!
             : BuildProngProfileManaged(prong);
 
-        var points = BuildProngPoints(basePlane, profile);
+        // The rail runs up to the tip, so the end cap that PipeFromPoints keeps is the top one.
+        var points = BuildProngPoints(basePlane, profile.OrderBy(p => p.OffsetZ).ToList());
 
         // The pipe's top is taken as the highest profile point, because a native profile may list
         // its points in any order. The radius comes from the first point only.
@@ -395,15 +396,15 @@ internal class MeshGenerator
         var radius = gem.Diameter / 2.0;
         // The height is measured from the lower girdle ring, so half the girdle thickness is taken
         // off the pavilion depth. If the girdle is thicker than twice DepthDown, the height
-        // becomes negative.
+        // becomes negative, and so does the offset, which then lowers the ring.
         var height = gem.DepthDown - (cutter.GirdleThickness / 2.0);
 
         var hypotenuse = Math.Sqrt(radius * radius + height * height);
 
         // This angle is measured between the girdle plane and the line from the girdle rim to the
         // culet. Its complement is the slope of the pavilion. For example, radius 3 and height 4
-        // give a hypotenuse of 5 and acos(0.6) of about 0.927 rad.
-        var angleFromVerticalRad = Math.Acos(radius / hypotenuse);
+        // give a hypotenuse of 5 and acos(0.6) of about 0.927 rad. It takes the sign of the height.
+        var angleFromVerticalRad = Math.Acos(radius / hypotenuse) * Math.Sign(height);
         var angleFromHorizontalRad = Math.PI / 2.0 - angleFromVerticalRad;
 
         // This works out to radius * BottomScale * height / radius = height * BottomScale. With

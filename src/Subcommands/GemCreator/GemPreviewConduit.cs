@@ -12,7 +12,8 @@ class GemPreviewConduit : BaseConduit
     public GemModel? Gem { get; set; }
 
     /// <summary>
-    /// The girdle box is included along with the mesh box so the curve is not clipped.
+    /// The girdle box, when the gem has a girdle, is included along with the mesh box so the curve
+    /// is not clipped.
     /// </summary>
     protected override void CalculateBoundingBoxes(CalculateBoundingBoxEventArgs e)
     {
@@ -20,7 +21,8 @@ class GemPreviewConduit : BaseConduit
             return;
 
         e.IncludeBoundingBox(Gem.Mesh.GetBoundingBox(false));
-        e.IncludeBoundingBox(Gem.Girdle.GetBoundingBox(false));
+        if (Gem.Girdle != null)
+            e.IncludeBoundingBox(Gem.Girdle.GetBoundingBox(false));
     }
 
     protected override void DrawOverlay(DrawEventArgs e)
@@ -29,6 +31,7 @@ class GemPreviewConduit : BaseConduit
             return;
 
         e.Display.DrawMeshWires(Gem.Mesh, PreviewColor);
-        e.Display.DrawCurve(Gem.Girdle, PreviewColor);
+        if (Gem.Girdle != null)
+            e.Display.DrawCurve(Gem.Girdle, PreviewColor);
     }
 }

@@ -179,14 +179,14 @@ internal class GemOnSurfaceInteractionSession
                     UpdatePreview(redraw: false);
                     AddOrRemoveGemAtCurrentPoint();
                     break;
-                // AcceptNothing(true) lets Enter end the session. That path returns Cancel, while
-                // Escape returns Success.
+                // AcceptNothing(true) lets Enter end the session. That path returns Success, while
+                // Escape returns Cancel.
                 case GetResult.Nothing:
                     FinishOnce();
-                    return Result.Cancel;
+                    return Result.Success;
                 case GetResult.Cancel:
                     FinishOnce();
-                    return Result.Success;
+                    return Result.Cancel;
                 default:
                     var commandResult = gp.CommandResult();
                     if (commandResult != Result.Success)

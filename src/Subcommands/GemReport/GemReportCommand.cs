@@ -41,12 +41,19 @@ public class GemReportCommand : CommandBase
         // すでにウインドウが表示中の場合は、内容のみ差し替えて前面に持ってきて終了
         if (currentWindow is { IsDisposed: false })
         {
-            // A second run refreshes the open window and does not subscribe to the document events
-            // again.
-            currentWindow.SetReport(entries);
-            currentWindow.BringToFront();
-            currentWindow.Focus();
-            return Result.Success;
+            // A second run in the same document refreshes the open window and does not subscribe
+            // to the document events again.
+            if (currentDoc == doc)
+            {
+                currentWindow.SetReport(entries);
+                currentWindow.BringToFront();
+                currentWindow.Focus();
+                return Result.Success;
+            }
+
+            // A window opened for another document is closed, which unhooks it from that
+            // document, and a new one is opened for this one.
+            currentWindow.Close();
         }
 
         // 新規ウインドウを作成し表示

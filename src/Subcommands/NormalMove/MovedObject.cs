@@ -183,11 +183,11 @@ namespace LorleLix.Subcommands.NormalMove
             if (rhinoObject == null)
                 return Enumerable.Empty<Mesh>();
 
-            // Render meshes come first. Block instances usually have none, so the definition is
-            // flattened instead.
+            // Render meshes come first, copied once into a list so later transforms move the same
+            // copies. Block instances usually have none, so the definition is flattened instead.
             var meshes = rhinoObject.GetMeshes(MeshType.Render);
             if (meshes != null && meshes.Length > 0)
-                return meshes.Select(m => m.DuplicateMesh());
+                return meshes.Select(m => m.DuplicateMesh()).ToList();
 
             if (rhinoObject is InstanceObject instanceObject)
             {

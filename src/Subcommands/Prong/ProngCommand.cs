@@ -243,14 +243,13 @@ namespace LorleLix.Subcommands.Prong
                 return matches;
             }
 
-            void DeleteMovingProng()
+            void RestoreMovingProng()
             {
                 if (movingProngIds.Count == 0) return;
                 foreach (Guid movingProngId in movingProngIds)
                 {
-                    // The true argument deletes even locked objects. The moving prongs may be
-                    // hidden at this point.
-                    doc.Objects.Delete(movingProngId, true);
+                    // The carried prongs were only hidden, so they are shown again where they were.
+                    doc.Objects.Show(movingProngId, true);
                 }
                 movingProngIds.Clear();
                 movingProngAttributes = null;
@@ -274,7 +273,10 @@ namespace LorleLix.Subcommands.Prong
                 attrs.SetUserString("LorleLix.SourceObjectId", surfaceObjRef.ObjectId.ToString());
 
                 // Adding the new prong and deleting the old one share a single undo record, so one
-                // undo restores the prong to where it was.
+                // undo restores the prong to where it was. The old one is shown again before the
+                // record begins, so it comes back visible.
+                foreach (Guid movingProngId in movingProngIds)
+                    doc.Objects.Show(movingProngId, true);
                 uint undoRecord = doc.BeginUndoRecord($"Create prong");
                 Guid addedProngId = doc.Objects.Add(prong, attrs);
                 // The old prong is deleted only if the add succeeded, so a failed add never loses
@@ -353,9 +355,8 @@ namespace LorleLix.Subcommands.Prong
                 RhinoDoc.DeselectObjects -= DeselectObjectsHandler;
                 RhinoDoc.DeselectAllObjects -= DeselectAllObjectsHandler;
                 osnapContext.Dispose();
-                // Closing the dialog while carrying a prong deletes it. Its hidden original is not
-                // restored.
-                DeleteMovingProng();
+                // Closing the dialog while carrying a prong shows it again where it was.
+                RestoreMovingProng();
                 doc.Views.Redraw();
                 FinishAndCleanup();
                 // Sends an empty keystroke to release a GetPoint that is still blocking, so the
@@ -441,13 +442,13 @@ namespace LorleLix.Subcommands.Prong
                     }
                     else if (rc == GetResult.Cancel)
                     {
-                        DeleteMovingProng();
+                        RestoreMovingProng();
                         FinishAndCleanup();
                         break;
                     }
                     else if (rc == GetResult.Exit)
                     {
-                        DeleteMovingProng();
+                        RestoreMovingProng();
                         FinishAndCleanup();
                         break;
                     }
@@ -459,7 +460,7 @@ namespace LorleLix.Subcommands.Prong
                         // the picker.
                         if (textAndPropertiesResult != Result.Success)
                         {
-                            DeleteMovingProng();
+                            RestoreMovingProng();
                             FinishAndCleanup();
                             return textAndPropertiesResult;
                         }

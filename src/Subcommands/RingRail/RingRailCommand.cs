@@ -135,7 +135,7 @@ namespace LorleLix.Subcommands.RingRail
 
             while (IsRunning && !dialogClosed)
             {
-                var gp = new GetPoint();
+                using var gp = new GetPoint();
                 gp.SetCommandPrompt(StringLocalizer.Localize("{RingRailSelectAndGenerate}"));
                 gp.AcceptNothing(true);
                 isWaitingForConfirm = true;

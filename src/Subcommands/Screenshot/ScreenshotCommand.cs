@@ -44,7 +44,7 @@ namespace LorleLix.Subcommands.Screenshot
             }
 
             // Capture happens after both dialogs close, so they are not in the image.
-            System.Drawing.Bitmap screenshot = CaptureService.CaptureAllViews(doc, settingsDialog.Config);
+            using System.Drawing.Bitmap screenshot = CaptureService.CaptureAllViews(doc, settingsDialog.Config);
             // The format follows the file name's extension: .jpg or .jpeg saves a JPEG, anything
             // else a PNG.
             var extension = System.IO.Path.GetExtension(saveFileDialog.FileName).ToLowerInvariant();

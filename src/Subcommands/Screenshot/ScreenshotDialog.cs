@@ -164,7 +164,11 @@ namespace LorleLix.Subcommands.Screenshot
                 ScaleSize = new Size(1024, 768),
                 TransparentBackground = currentConfig.TransparentBackground
             };
-            preview.Image = Rhino.UI.EtoExtensions.ToEto(CaptureService.CaptureAllViews(Rhino.RhinoDoc.ActiveDoc, bakConfig));
+            // The capture and the image it replaces are released once the new image is shown.
+            using var capture = CaptureService.CaptureAllViews(Rhino.RhinoDoc.ActiveDoc, bakConfig);
+            var previousImage = preview.Image;
+            preview.Image = Rhino.UI.EtoExtensions.ToEto(capture);
+            previousImage?.Dispose();
             // The capture is shown in a fixed 512x360 box rather than at its own size.
             preview.Width = 512;
             preview.Height = 360;

@@ -53,6 +53,8 @@ namespace Rhino.DocObjects.Tables
 
         public bool Hide(RhinoObject obj, bool ignoreLayerMode) => SetHidden(obj, true);
 
+        public bool Show(Guid objectId, bool ignoreLayerMode) => Show(FindId(objectId), ignoreLayerMode);
+
         public bool Show(RhinoObject obj, bool ignoreLayerMode) => SetHidden(obj, false);
 
         private static bool SetHidden(RhinoObject obj, bool hidden)

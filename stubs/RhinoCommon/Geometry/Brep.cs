@@ -116,6 +116,9 @@ namespace Rhino.Geometry
 
         internal Surface Surface { get; }
 
+        /// <summary>A face here always runs as its surface does.</summary>
+        public bool OrientationIsReversed => false;
+
         public Surface UnderlyingSurface() => Surface;
     }
 
@@ -174,8 +177,6 @@ namespace Rhino.Geometry
         /// <summary>Every face's patches as triangles.</summary>
         internal IEnumerable<(Point3d a, Point3d b, Point3d c)> Triangles() =>
             faces.SelectMany(f => f.Surface.Triangles()).Select(t => (t.a, t.b, t.c));
-
-        public BrepSurfaceList Surfaces => new BrepSurfaceList(faces.Select(f => f.Surface).ToList());
 
         public BrepFaceList Faces => new BrepFaceList(faces);
 
@@ -270,9 +271,8 @@ namespace Rhino.Geometry
         }
 
         /// <summary>
-        /// A tube of circles along the sampled rail, then the cap where the rail starts and the cap
-        /// where it ends; the plug-in's prongs, whose rail runs from the tip down, keep the first
-        /// cap and drop the second.
+        /// A tube of circles along the sampled rail, then the cap where the rail ends and the cap
+        /// where it starts.
         /// </summary>
         public static Brep[] CreatePipe(Curve rail, double radius, bool localBlending, PipeCapMode cap, bool fitRail, double absoluteTolerance, double angleToleranceRadians)
         {
@@ -313,9 +313,9 @@ namespace Rhino.Geometry
             var surfaces = new List<Surface> { new NurbsSurface(tube) };
             if (cap != PipeCapMode.None)
             {
+                surfaces.Add(new NurbsSurface(Cap(rail.PointAt(domain.T1), rail.TangentAt(domain.T1))));
                 // The start cap's rows run towards the tube, so it faces like the tube.
                 surfaces.Add(new NurbsSurface(Cap(rail.PointAt(domain.T0), startTangent * -1).Reverse().ToArray()));
-                surfaces.Add(new NurbsSurface(Cap(rail.PointAt(domain.T1), rail.TangentAt(domain.T1))));
             }
 
             return new[] { new Brep(surfaces) };
@@ -423,7 +423,7 @@ namespace Rhino.Geometry
 
 namespace Rhino.Geometry.Collections
 {
-    public class BrepFaceList
+    public class BrepFaceList : IEnumerable<BrepFace>
     {
         private readonly List<BrepFace> faces;
 
@@ -435,18 +435,8 @@ namespace Rhino.Geometry.Collections
         public BrepFace this[int index] => faces[index];
 
         public void RemoveAt(int faceIndex) => faces.RemoveAt(faceIndex);
-    }
 
-    public class BrepSurfaceList : IEnumerable<Surface>
-    {
-        private readonly List<Surface> surfaces;
-
-        internal BrepSurfaceList(List<Surface> surfaces)
-        {
-            this.surfaces = surfaces;
-        }
-
-        public IEnumerator<Surface> GetEnumerator() => surfaces.GetEnumerator();
+        public IEnumerator<BrepFace> GetEnumerator() => faces.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

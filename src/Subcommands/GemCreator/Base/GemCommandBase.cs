@@ -53,7 +53,7 @@ public abstract class GemCommandBase : CommandWithSettings<GemSettings>
                 settingsDialog.Settings.Length, settingsDialog.Settings.Width, settingsDialog.Settings.Depth);
             previewConduit.Gem = cachedGem;
             previewConduit.Gem.Mesh.Transform(transform);
-            previewConduit.Gem.Girdle.Transform(transform);
+            previewConduit.Gem.Girdle?.Transform(transform);
             // The conduit now owns the transformed gem; regenerate so the next update starts from
             // the untransformed shape.
             cachedGem = GemGenerator.GenerateGem();
@@ -148,7 +148,7 @@ public abstract class GemCommandBase : CommandWithSettings<GemSettings>
             // Keep picking point until dialog is closed
             while (IsRunning && !dialogClosed)
             {
-                var getSecondaryPoint = new GetPoint();
+                using var getSecondaryPoint = new GetPoint();
                 getSecondaryPoint.SetCommandPrompt(StringLocalizer.Localize("{PickCenterPointForNewGem}"));
                 getSecondaryPoint.ConstrainToConstructionPlane(true);
                 // Empty input is only accepted once a point exists, so Enter cannot finish without
