@@ -38,22 +38,20 @@ public class GemReportCommand : CommandBase
         // ドキュメントからGemオブジェクトを取得し、レポート用エントリを構築
         var entries = GemReportBuilder.Build(GemDataStorage.IterateGems(doc));
 
+        // A window opened for another document is closed first: its Closing handler unhooks it
+        // from that document and clears it, so a new one is opened for this one below.
+        if (currentWindow is { IsDisposed: false } && currentDoc != doc)
+            currentWindow.Close();
+
         // すでにウインドウが表示中の場合は、内容のみ差し替えて前面に持ってきて終了
         if (currentWindow is { IsDisposed: false })
         {
-            // A second run in the same document refreshes the open window and does not subscribe
-            // to the document events again.
-            if (currentDoc == doc)
-            {
-                currentWindow.SetReport(entries);
-                currentWindow.BringToFront();
-                currentWindow.Focus();
-                return Result.Success;
-            }
-
-            // A window opened for another document is closed, which unhooks it from that
-            // document, and a new one is opened for this one.
-            currentWindow.Close();
+            // A second run refreshes the open window and does not subscribe to the document events
+            // again.
+            currentWindow.SetReport(entries);
+            currentWindow.BringToFront();
+            currentWindow.Focus();
+            return Result.Success;
         }
 
         // 新規ウインドウを作成し表示
