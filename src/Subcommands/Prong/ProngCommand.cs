@@ -446,7 +446,7 @@ namespace LorleLix.Subcommands.Prong
                         FinishAndCleanup();
                         break;
                     }
-                    else if (rc == GetResult.Exit)
+                    else if (rc == GetResult.ExitRhino)
                     {
                         RestoreMovingProng();
                         FinishAndCleanup();

@@ -99,7 +99,7 @@ namespace LorleLix.Subcommands.Prong
                         UpdateTransform(false);
                         PlaceProngAtCurrentPoint();
                     }
-                    else if (rc == GetResult.Cancel || rc == GetResult.Exit)
+                    else if (rc == GetResult.Cancel || rc == GetResult.ExitRhino)
                     {
                         FinishAndCleanup();
                         break;

@@ -110,7 +110,7 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Gives faces meeting at a crease sharper than the angle their own copies of the shared vertices, and computes the vertex normals.</summary>
-        public void Unweld(double angleTolerance, bool compactRequired)
+        public void Unweld(double angleToleranceRadians, bool modifyNormals)
         {
             var topo = TopologyIds();
             var normalsOfFaces = faces.Select(FaceNormal).ToList();
@@ -128,7 +128,7 @@ namespace Rhino.Geometry
                     for (int j = i + 1; j < incident.Count; j++)
                     {
                         if (ShareEdgeAt(incident[i], incident[j], group.Key, topo) &&
-                            Angle(normalsOfFaces[incident[i]], normalsOfFaces[incident[j]]) <= angleTolerance)
+                            Angle(normalsOfFaces[incident[i]], normalsOfFaces[incident[j]]) <= angleToleranceRadians)
                         {
                             cluster[Find(i)] = Find(j);
                         }
@@ -536,7 +536,7 @@ namespace Rhino.Geometry.Collections
         }
 
         /// <summary>Merges vertices at the same place into one.</summary>
-        public bool CombineIdentical(bool ignoreNormals, bool ignoreVertexColors)
+        public bool CombineIdentical(bool ignoreNormals, bool ignoreAdditional)
         {
             var topo = mesh.TopologyIds();
             var first = new Dictionary<int, int>();

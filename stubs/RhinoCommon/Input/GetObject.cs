@@ -39,7 +39,7 @@ namespace Rhino.Input
         Nothing = 2,
         Point = 8,
         Object = 12,
-        Exit = 268435455,
+        ExitRhino = 268435455,
     }
 }
 

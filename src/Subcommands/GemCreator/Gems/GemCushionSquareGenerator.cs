@@ -512,12 +512,12 @@ internal class GemCushionSquareGenerator : IGemGenerator, IGeometryCreator
 
         // Coincident vertices are merged first so that later culling, unwelding and normal
         // unification see a connected mesh.
-        mesh.Vertices.CombineIdentical(ignoreNormals: true, ignoreVertexColors: true);
+        mesh.Vertices.CombineIdentical(ignoreNormals: true, ignoreAdditional: true);
         mesh.Vertices.CullUnused();
         mesh.Faces.CullDegenerateFaces();
         // An angle tolerance of 0.001 radians splits vertices at almost every crease, giving each
         // facet hard edges and its own normals.
-        mesh.Unweld(angleTolerance: 0.001, compactRequired: false);
+        mesh.Unweld(angleToleranceRadians: 0.001, modifyNormals: false);
         mesh.UnifyNormals();
         // Coplanar triangles and quads are grouped into ngons so that each planar facet is treated
         // as a single face.
