@@ -46,7 +46,7 @@ namespace LorleLix.Subcommands.ShapeKeepRebuild
             // the second one.
             for (int pass = 0; pass < 2; pass++)
             {
-                // 4. Create the new curve from control points
+                // Create the new curve from control points
                 newCurve = NurbsCurve.Create(
                     periodic,
                     Math.Min(settings.Degree, rebuiltPoints.Count - 1),
@@ -58,7 +58,7 @@ namespace LorleLix.Subcommands.ShapeKeepRebuild
                     break;
                 }
 
-                // 5. Post-process: Minimize deviation
+                // Post-process: minimize deviation
                 MinimizeDeviation(rebuiltPoints, newCurve);
             }
 
@@ -462,7 +462,7 @@ namespace LorleLix.Subcommands.ShapeKeepRebuild
             points = newPoints;
         }
 
-        // --- Complex Logic: FindDefiningPoints ---
+        // --- FindDefiningPoints ---
 
         public static void FindDefiningPoints(List<RebuiltPoint> output, Curve curve, double threshold = 0.8, double resolution = 0.25)
         {

@@ -63,13 +63,13 @@ namespace LorleLix.Subcommands.GemCreator.Gems
 
 		private static Mesh BuildGemHeartMesh(GemHeartKernel kernel)
 		{
-			// WHY: Topology and vertex coordinates must come only from kernel.
+			// Topology and vertex coordinates must come only from kernel.
 			return BuildMeshFromKernel(kernel);
 		}
 
 		private static Curve BuildGemHeartGirdle(Mesh mesh)
 		{
-			// WHY: Runtime girdle must come only from computed mesh outline.
+			// Runtime girdle must come only from computed mesh outline.
 			return BuildGirdleCurveFromMesh(mesh);
 		}
 
@@ -391,7 +391,7 @@ namespace LorleLix.Subcommands.GemCreator.Gems
 			}
 			catch
 			{
-				// WHY: Native bridge call must remain non-fatal so managed fallback can be used safely.
+				// Native bridge call must remain non-fatal so managed fallback can be used safely.
 				return false;
 			}
 		}
