@@ -238,7 +238,7 @@ namespace LorleLix.Common.Analysis
             // corner.
             var currentPoint = alignedBox.Min;
             // iterate move away from the table of the gem until we trace the entire height of the gem
-            while (alignedBox.Contains(new Point3d(currentPoint)))
+            while (alignedBox.Contains(currentPoint))
             {
                 var worldPoint = upTransform * currentPoint; // gets the point on the gem mesh bbox up plane
                 var closestPoint = gemMesh.ClosestPoint(worldPoint); // gets the point on the gem mesh surface closest to the up plane point
@@ -264,14 +264,14 @@ namespace LorleLix.Common.Analysis
         /// </summary>
         private static Vector3d FindGemNormal(Mesh mesh)
         {
-            return RefineNormal(mesh, ComputeMedianNormal(mesh));
+            return RefineNormal(mesh, ComputeAverageNormal(mesh));
         }
 
-        private static Vector3d RefineNormal(Mesh mesh, Vector3d medianNormal)
+        private static Vector3d RefineNormal(Mesh mesh, Vector3d averageNormal)
         {
             // A far point along the average normal snaps to the mesh region facing that way,
             // usually the table, whose normal is then returned.
-            var lineEnd = mesh.GetBoundingBox(true).Center + medianNormal * 10000;
+            var lineEnd = mesh.GetBoundingBox(true).Center + averageNormal * 10000;
             var meshPoint = mesh.ClosestMeshPoint(lineEnd, 0);
             return mesh.NormalAt(meshPoint);
         }
@@ -279,10 +279,9 @@ namespace LorleLix.Common.Analysis
         /// <summary>
         /// Finds the "average" normal of a mesh
         /// </summary>
-        private static Vector3d ComputeMedianNormal(Mesh mesh)
+        private static Vector3d ComputeAverageNormal(Mesh mesh)
         {
-            // Sum and unitize is a mean, not a median. If the normals cancel out, the result stays
-            // zero.
+            // If the normals cancel out, the result stays zero.
             var averageNormal = Vector3d.Zero;
             foreach (var normal in mesh.Normals)
             {

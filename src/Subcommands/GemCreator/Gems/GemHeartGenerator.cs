@@ -398,11 +398,11 @@ namespace LorleLix.Subcommands.GemCreator.Gems
 
 		private static bool TryGetGemHeartNativeBuildSizes(out int vertexCount, out int faceCount)
 		{
-			int reserved;
+			int girdlePointCount;
 			int nativeResult =
-				NativeBridge.NG_GetGemHeartKernelSizes(out vertexCount, out faceCount, out reserved);
+				NativeBridge.NG_GetGemHeartKernelSizes(out vertexCount, out faceCount, out girdlePointCount);
 			// Both counts must be positive because they size the unmanaged buffers allocated next.
-			return nativeResult == 0 && vertexCount > 0 && faceCount > 0 && reserved >= 0;
+			return nativeResult == 0 && vertexCount > 0 && faceCount > 0 && girdlePointCount >= 0;
 		}
 
 		private static bool TryBuildGemHeartKernelNativeWithBuffers(
@@ -773,14 +773,13 @@ namespace LorleLix.Subcommands.GemCreator.Gems
 				return new PolylineCurve(bestOutline);
 			}
 
-			// Despite its name, this value is half the larger bounding-box extent, so it is used
-			// as the circle radius.
-			double diameter = System.Math.Max(
+			// Half the larger bounding-box extent.
+			double radius = System.Math.Max(
 				boundingBox.Max.X - boundingBox.Min.X,
 				boundingBox.Max.Y - boundingBox.Min.Y) * 0.5;
 
 			// If no section qualifies, a circle on world XY is returned as the girdle.
-			return new Circle(Plane.WorldXY, diameter).ToNurbsCurve();
+			return new Circle(Plane.WorldXY, radius).ToNurbsCurve();
 		}
 	}
 }

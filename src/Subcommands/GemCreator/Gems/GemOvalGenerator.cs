@@ -57,7 +57,7 @@ class GemOvalGenerator : IGemGenerator, IGeometryCreator
         // -------------------------
         // 1) Quarter vertex/face data: pavilion, girdle and crown
         // -------------------------
-        NativeGemVertex[] v1Vertices = new NativeGemVertex[]
+        NativeGemVertex[] quarterVertices = new NativeGemVertex[]
         {
             new NativeGemVertex { X = 0.0, Y = 0.0, Z = -0.440 }, //0
             new NativeGemVertex { X = 0.0, Y = 0.097, Z = -0.363 }, //1
@@ -100,9 +100,9 @@ class GemOvalGenerator : IGemGenerator, IGeometryCreator
             new NativeGemVertex { X =  0.0, Y = 0.0, Z = 0.16 } //38
         };
 
-        // Face indices refer to v1Vertices within one quarter; D = -1 marks a triangle, any other
-        // D makes a quad.
-        NativeGemFace[] v1Faces = new NativeGemFace[]
+        // Face indices refer to quarterVertices within one quarter; D = -1 marks a triangle, any
+        // other D makes a quad.
+        NativeGemFace[] quarterFaces = new NativeGemFace[]
         {
             new NativeGemFace { A=0,  B=1,  C=6, D=2 },
             new NativeGemFace { A=0,  B=2,  C=10, D=3 },
@@ -133,23 +133,21 @@ class GemOvalGenerator : IGemGenerator, IGeometryCreator
         //    about Z by 0, +90, +180 and +270 degrees.
         // -------------------------
 
-        NativeGemFace[] quarterFaces = v1Faces;
-
         var kernel = new GemOvalKernel();
 
-        for (int qa = 0; qa < 4; qa++)
+        for (int quarter = 0; quarter < 4; quarter++)
         {
-            // Quarter qa is turned by qa * 90 degrees, e.g. qa = 1 maps (0.5, 0) to (0, 0.5) up to
-            // rounding.
-            double rotZ = halfPI * qa;
+            // Each quarter is turned by quarter * 90 degrees, e.g. quarter = 1 maps (0.5, 0) to
+            // (0, 0.5) up to rounding.
+            double rotZ = halfPI * quarter;
             double cos = Math.Cos(rotZ);
             double sin = Math.Sin(rotZ);
 
-            // Each quarter appends a full copy of v1Vertices, so with 39 vertices quarter 2 starts
-            // at index 78; faces are shifted by the same amount.
-            int vOffset = qa * v1Vertices.Length;
+            // Each quarter appends a full copy of quarterVertices, so with 39 vertices quarter 2
+            // starts at index 78; faces are shifted by the same amount.
+            int vOffset = quarter * quarterVertices.Length;
 
-            foreach (var p in v1Vertices)
+            foreach (var p in quarterVertices)
             {
                 kernel.Vertices.Add(new NativeGemVertex
                 {
@@ -176,7 +174,7 @@ class GemOvalGenerator : IGemGenerator, IGeometryCreator
         // -------------------------
         kernel.Faces.Add(new NativeGemFace { A = 37, B = 31, C = 30, D = -1 });
         // These indices are absolute, not quarter-offset, so they point into the first quarter's
-        // copy and depend on v1Vertices keeping its order and length.
+        // copy and depend on quarterVertices keeping its order and length.
         kernel.Faces.Add(new NativeGemFace { A = 37, B = 32, C = 31, D = -1 });
         kernel.Faces.Add(new NativeGemFace { A = 37, B = 33, C = 32, D = -1 });
         kernel.Faces.Add(new NativeGemFace { A = 37, B = 34, C = 33, D = -1 });

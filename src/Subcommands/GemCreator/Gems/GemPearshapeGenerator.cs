@@ -118,8 +118,8 @@ private static bool TryBuildGemPearshapeKernelNative(out GemPearshapeKernel kern
                 int girdleCount;
                 // Asks the native side for buffer capacities first; fewer than 3 girdle points
                 // cannot form a curve, so that counts as failure.
-                var status0 = NativeBridge.NG_GetGemPearshapeKernelSizes(out vertCount, out faceCount, out girdleCount);
-                if (status0 != 0 || vertCount <= 0 || faceCount <= 0 || girdleCount < 3)
+                var sizesStatus = NativeBridge.NG_GetGemPearshapeKernelSizes(out vertCount, out faceCount, out girdleCount);
+                if (sizesStatus != 0 || vertCount <= 0 || faceCount <= 0 || girdleCount < 3)
                     return false;
 
                 int vertexStride = Marshal.SizeOf<NativeGemVertex>();
@@ -136,7 +136,7 @@ private static bool TryBuildGemPearshapeKernelNative(out GemPearshapeKernel kern
                     int outFaceCount;
                     int outGirdleCount;
 
-                    var status1 = NativeBridge.NG_BuildGemPearshapeKernel(
+                    var buildStatus = NativeBridge.NG_BuildGemPearshapeKernel(
                         vertsBuffer,
                         vertCount,
                         facesBuffer,
@@ -147,14 +147,14 @@ private static bool TryBuildGemPearshapeKernelNative(out GemPearshapeKernel kern
                         out outFaceCount,
                         out outGirdleCount);
 
-                    if (status1 != 0 || outVertCount <= 0 || outFaceCount <= 0 || outGirdleCount < 3)
+                    if (buildStatus != 0 || outVertCount <= 0 || outFaceCount <= 0 || outGirdleCount < 3)
                         return false;
                     // Counts reported larger than the buffers would read past the allocated
                     // memory, so they are rejected.
                     if (outVertCount > vertCount || outFaceCount > faceCount || outGirdleCount > girdleCount)
                         return false;
 
-                    var tmp = new GemPearshapeKernel();
+                    var readKernel = new GemPearshapeKernel();
                     for (int i = 0; i < outVertCount; i++)
                     {
                         var ptr = IntPtr.Add(vertsBuffer, i * vertexStride);
@@ -162,13 +162,13 @@ private static bool TryBuildGemPearshapeKernelNative(out GemPearshapeKernel kern
                         // Face indices are not checked here; IsKernelValid checks them afterwards.
                         if (!IsFinite(vertex.X) || !IsFinite(vertex.Y) || !IsFinite(vertex.Z))
                             return false;
-                        tmp.Vertices.Add(vertex);
+                        readKernel.Vertices.Add(vertex);
                     }
                     for (int i = 0; i < outFaceCount; i++)
                     {
                         var ptr = IntPtr.Add(facesBuffer, i * faceStride);
                         var face = Marshal.PtrToStructure<NativeGemFace>(ptr);
-                        tmp.Faces.Add(face);
+                        readKernel.Faces.Add(face);
                     }
                     for (int i = 0; i < outGirdleCount; i++)
                     {
@@ -176,10 +176,10 @@ private static bool TryBuildGemPearshapeKernelNative(out GemPearshapeKernel kern
                         var pt = Marshal.PtrToStructure<NativeGemPoint>(ptr);
                         if (!IsFinite(pt.X) || !IsFinite(pt.Y) || !IsFinite(pt.Z))
                             return false;
-                        tmp.GirdlePoints.Add(pt);
+                        readKernel.GirdlePoints.Add(pt);
                     }
 
-                    kernel = tmp;
+                    kernel = readKernel;
                     return true;
                 }
                 finally
