@@ -129,7 +129,7 @@ namespace LorleLix.Subcommands.NormalMove
             var plane = e.View.ActiveViewport.ConstructionPlane();
             // Only motion along the construction plane's Y axis counts. For example, moving 3
             // units along Y with committedOffset 1 previews 4.
-            var mouseOffset = (float)(new Vector3d(point - anchorPoint) * plane.YAxis);
+            var mouseOffset = (float)((point - anchorPoint) * plane.YAxis);
             var newOffset = committedOffset + mouseOffset;
             if (!float.IsNaN(lastPreviewOffset) && Math.Abs(newOffset - lastPreviewOffset) < offsetEpsilon)
                 return;

@@ -25,7 +25,7 @@ namespace LorleLix.Subcommands.NormalMove
             {
                 e.Display.DrawPoint(movedObject.BasePoint);
                 // The line length equals Offset, because Normal is normalised.
-                e.Display.DrawLine(movedObject.BasePoint, new Point3d(movedObject.BasePoint + movedObject.Normal * Offset), FeedbackColor, 2);
+                e.Display.DrawLine(movedObject.BasePoint, movedObject.BasePoint + movedObject.Normal * Offset, FeedbackColor, 2);
 
                 // The offset goes in as a model transform, so the cached meshes are never changed
                 // while drawing.

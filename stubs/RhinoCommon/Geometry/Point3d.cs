@@ -4,7 +4,6 @@ namespace Rhino.Geometry
     public struct Point3d : IEquatable<Point3d>
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
         public Point3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
 
         public double X { get; set; }
@@ -37,7 +36,6 @@ namespace Rhino.Geometry
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vector3d(Point3d point) : this(point.X, point.Y, point.Z) { }
-        public Vector3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
 
         public double X { get; set; }
         public double Y { get; set; }
