@@ -579,7 +579,7 @@ internal class GemOnSurfaceInteractionSession
             settingsDialog.Settings.Height,
             settingsDialog.Settings.PlacementMode,
             settingsDialog.Settings.FlipGem,
-            Math.Sqrt(1),
+            SnapDistance,
             NonOverlapTolerance,
             circlePtr,
             circleCount,
@@ -891,7 +891,7 @@ internal class GemOnSurfaceInteractionSession
                     return;
                 }
 
-                var undoRecordSerialNumber2 = doc.BeginUndoRecord("Adding Circle");
+                var addCircleUndoRecordSerialNumber = doc.BeginUndoRecord("Adding Circle");
                 var circleNormal = pointProvider.NormalAt(currentPoint);
                 var circle = new Circle(new Plane(currentPoint, circleNormal), settingsDialog.Settings.Diameter / 2);
                 var circleGuid = doc.Objects.AddCircle(circle);
@@ -910,7 +910,7 @@ internal class GemOnSurfaceInteractionSession
                 });
                 snapCircles.Add(circle);
 
-                doc.EndUndoRecord(undoRecordSerialNumber2);
+                doc.EndUndoRecord(addCircleUndoRecordSerialNumber);
                 doc.Views.Redraw();
             }
             finally
@@ -981,22 +981,22 @@ internal class GemOnSurfaceInteractionSession
                     out var placedNormal);
 
                 var plane = new Plane(placedCenter, placedNormal);
-                var c = new Circle(plane, settingsDialog.Settings.Diameter / 2);
-                var circleGuid = doc.Objects.AddCircle(c);
+                var girdle = new Circle(plane, settingsDialog.Settings.Diameter / 2);
+                var circleGuid = doc.Objects.AddCircle(girdle);
                 var placeholderData = new GemData
                 {
                     GemKind = GemKind.GemPlaceholderCircle,
                     Clearance = 0,
-                    Diameter = c.Diameter,
-                    Normal = c.Normal,
-                    Origin = c.Center
+                    Diameter = girdle.Diameter,
+                    Normal = girdle.Normal,
+                    Origin = girdle.Center
                 };
                 GemDataStorage.Save(doc.Objects.FindId(circleGuid)!, placeholderData);
-                gizmoConduit.PreviousCircles.Add(new GemInfo(c.Center, c.Normal, c.Diameter, 0)
+                gizmoConduit.PreviousCircles.Add(new GemInfo(girdle.Center, girdle.Normal, girdle.Diameter, 0)
                 {
                     GemMeshId = circleGuid
                 });
-                snapCircles.Add(c);
+                snapCircles.Add(girdle);
             }
 
             doc.EndUndoRecord(undoRecordSerialNumber);
