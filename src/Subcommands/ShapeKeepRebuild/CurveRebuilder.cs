@@ -86,9 +86,9 @@ namespace LorleLix.Subcommands.ShapeKeepRebuild
             foreach (RebuiltPoint pt in points)
             {
                 newCurve.ClosestPoint(pt.Point, out double t);
-                Point3d deviation = newCurve.PointAt(t);
+                Point3d closestPoint = newCurve.PointAt(t);
 
-                pt.Point += (pt.Point - deviation) * strength;
+                pt.Point += (pt.Point - closestPoint) * strength;
             }
         }
 
@@ -361,7 +361,7 @@ namespace LorleLix.Subcommands.ShapeKeepRebuild
 
 
         // Find the parameter distance to the nearest other point
-        private static double MaxDistanceToNextPoint(List<RebuiltPoint> points, double t, int minPoints, double fallback = 2.25)
+        private static double DistanceToNearestPoint(List<RebuiltPoint> points, double t, int minPoints, double fallback = 2.25)
         {
             var compPoints = points
                 .OrderBy(p => Math.Abs(p.T - t))
@@ -388,18 +388,18 @@ namespace LorleLix.Subcommands.ShapeKeepRebuild
                 switch (p.Kind)
                 {
                     case PointKind.Corner:
-                        double t = MaxDistanceToNextPoint(points, p.T, 2) * smoothness;
+                        double t = DistanceToNearestPoint(points, p.T, 2) * smoothness;
                         newPts.Add(RebuiltPoint.OnCurve(curve, p.T - t, PointKind.Corner));
                         newPts.Add(RebuiltPoint.OnCurve(curve, p.T + t, PointKind.Corner));
                         break;
 
                     case PointKind.First:
-                        double tFirst = MaxDistanceToNextPoint(points, p.T, 1) * smoothness;
+                        double tFirst = DistanceToNearestPoint(points, p.T, 1) * smoothness;
                         newPts.Add(RebuiltPoint.OnCurve(curve, p.T + tFirst, PointKind.Corner));
                         break;
 
                     case PointKind.Last:
-                        double tLast = MaxDistanceToNextPoint(points, p.T, 1) * smoothness;
+                        double tLast = DistanceToNearestPoint(points, p.T, 1) * smoothness;
                         newPts.Add(RebuiltPoint.OnCurve(curve, p.T - tLast, PointKind.Corner));
                         break;
                 }
@@ -464,7 +464,8 @@ namespace LorleLix.Subcommands.ShapeKeepRebuild
 
         // --- FindDefiningPoints ---
 
-        public static void FindDefiningPoints(List<RebuiltPoint> output, Curve curve, double threshold = 0.8, double resolution = 0.25)
+        public static void FindDefiningPoints(List<RebuiltPoint> output, Curve curve,
+                                              double threshold = CornerThreshold, double resolution = DefiningPointResolution)
         {
             // Curvature peaks are sampled first; start, end and corners are appended after,
             // unsorted.
