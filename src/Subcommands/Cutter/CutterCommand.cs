@@ -102,11 +102,11 @@ public class CutterCommand : CommandWithSettings<CutterSettings>
         // Analyze every mesh independently and isolate per-gem failures: one broken or
         // unsupported mesh must not abort the whole command with an exception.
         var gems = meshes
-            .Select(criteria =>
+            .Select(mesh =>
             {
                 try
                 {
-                    return GemAnalyzer.InferGemFromMesh(criteria);
+                    return GemAnalyzer.InferGemFromMesh(mesh);
                 }
                 catch
                 {

@@ -55,5 +55,5 @@ public class CutterSettings
             "{CutterBottomShapeSquare}",
             "{CutterBottomShapeHexagon}",
         })]
-    public int BottomShape { get; set; } = 0;
+    public int BottomShape { get; set; } = BottomShapeRound;
 }

@@ -85,7 +85,6 @@ internal class MeshGenerator
         // Girdle thickness is clamped to 0..1. TopScale is clamped to 0.01..1, so it never reaches
         // zero. BottomScale is clamped to 0..1, and zero selects the pointed bottom.
         var girdleThickness = Math.Max(0.0, Math.Min(settings.GirdleThickness, MaxGirdleThickness));
-        var topLength = settings.TopLength;
         // BottomLength is capped at 1 only as the upper limit for BottomOffset. The unclamped
         // BottomLength is still the one passed on.
         var bottomLength = Math.Min(settings.BottomLength, MaxBottomOffset);
@@ -96,7 +95,7 @@ internal class MeshGenerator
             VerticalOffset = settings.VerticalOffset,
             TopLength = settings.TopLength,
             TopScale = Math.Max(MinScale, Math.Min(settings.TopScale, MaxTopScale)),
-            TopOffset = Math.Max(0.0, Math.Min(settings.TopOffset, topLength)),
+            TopOffset = Math.Max(0.0, Math.Min(settings.TopOffset, settings.TopLength)),
             BottomScale = Math.Max(0.0, Math.Min(settings.BottomScale, MaxBottomScale)),
             BottomLength = settings.BottomLength,
             BottomOffset = Math.Max(0.0, Math.Min(settings.BottomOffset, bottomLength)),
