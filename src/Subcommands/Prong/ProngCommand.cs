@@ -29,7 +29,7 @@ namespace LorleLix.Subcommands.Prong
     /// </summary>
     public class ProngCommand : CommandWithSettings<ProngSettings>
     {
-        public override string SettingsDialogTitle => $"{{ProngSettingsDialogTitle}}";
+        public override string SettingsDialogTitle => "{ProngSettingsDialogTitle}";
 
         public override string EnglishName => "JTProng";
 
@@ -113,7 +113,7 @@ namespace LorleLix.Subcommands.Prong
             // prong-to-surface substitution above.
             OsnapConstraintContext osnapContext = OsnapConstraintContext.Create(surfaceObjRef);
 
-            Result textAndPropertiesResult = Result.Success;
+            Result commandResult = Result.Success;
 
             // Clears the selection before the deselect handlers are attached, so this call cannot
             // close the dialog.
@@ -277,7 +277,7 @@ namespace LorleLix.Subcommands.Prong
                 // record begins, so it comes back visible.
                 foreach (Guid movingProngId in movingProngIds)
                     doc.Objects.Show(movingProngId, true);
-                uint undoRecord = doc.BeginUndoRecord($"Create prong");
+                uint undoRecord = doc.BeginUndoRecord("Create prong");
                 Guid addedProngId = doc.Objects.Add(prong, attrs);
                 // The old prong is deleted only if the add succeeded, so a failed add never loses
                 // the original.
@@ -455,14 +455,14 @@ namespace LorleLix.Subcommands.Prong
                     else
                     {
                         // Something failed... stop the command.
-                        textAndPropertiesResult = gp.CommandResult();
+                        commandResult = gp.CommandResult();
                         // Only a non-success result stops the command. Any other result restarts
                         // the picker.
-                        if (textAndPropertiesResult != Result.Success)
+                        if (commandResult != Result.Success)
                         {
                             RestoreMovingProng();
                             FinishAndCleanup();
-                            return textAndPropertiesResult;
+                            return commandResult;
                         }
                     }
                 }

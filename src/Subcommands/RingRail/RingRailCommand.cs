@@ -84,7 +84,6 @@ namespace LorleLix.Subcommands.RingRail
 
             bool dialogClosed = false;
             bool isWaitingForConfirm = false;
-            RingRailDialog dialog = settingsDialog;
             Result commandResult = Result.Cancel;
 
             void HandleRadiusChanged(object sender, double radius)
@@ -116,8 +115,8 @@ namespace LorleLix.Subcommands.RingRail
                 if (isWaitingForConfirm)
                     RhinoApp.SendKeystrokes(string.Empty, true);
                 // Only an Ok close adds geometry; any other result ends as Cancel.
-                if (dialog.Result == DialogResult.Ok)
-                    commandResult = TryExecuteGeneration(doc, dialog) ? Result.Success : Result.Cancel;
+                if (settingsDialog.Result == DialogResult.Ok)
+                    commandResult = TryExecuteGeneration(doc, settingsDialog) ? Result.Success : Result.Cancel;
                 else
                     commandResult = Result.Cancel;
                 preview.Geometries.Clear();
@@ -128,10 +127,10 @@ namespace LorleLix.Subcommands.RingRail
 
             // Handlers are attached after Show but before the loop, so any change made while
             // prompting reaches the preview.
-            dialog.Show();
-            dialog.RadiusChanged += HandleRadiusChanged;
-            dialog.ManualInputModeEntered += HandleManualInputEntered;
-            dialog.Closed += HandleDialogClosed;
+            settingsDialog.Show();
+            settingsDialog.RadiusChanged += HandleRadiusChanged;
+            settingsDialog.ManualInputModeEntered += HandleManualInputEntered;
+            settingsDialog.Closed += HandleDialogClosed;
 
             while (IsRunning && !dialogClosed)
             {
@@ -149,13 +148,13 @@ namespace LorleLix.Subcommands.RingRail
 
                 if (rc == GetResult.Nothing)
                 {
-                    dialog.Close(DialogResult.Ok);
+                    settingsDialog.Close(DialogResult.Ok);
                     break;
                 }
 
                 if (rc == GetResult.Cancel)
                 {
-                    dialog.Close(DialogResult.Abort);
+                    settingsDialog.Close(DialogResult.Abort);
                     break;
                 }
             }
@@ -163,7 +162,7 @@ namespace LorleLix.Subcommands.RingRail
             // Leaving the loop without a close, such as when the command stops running, aborts the
             // dialog so its close handler still clears the preview.
             if (!dialogClosed)
-                dialog.Close(DialogResult.Abort);
+                settingsDialog.Close(DialogResult.Abort);
 
             return commandResult;
         }
