@@ -74,8 +74,8 @@ namespace LorleLix.Subcommands.MetalWeight
 
             // This is the linear factor from model units to centimetres, so it is cubed. For
             // example, for millimetres it is 0.1, so 1000 mm³ becomes 1 cm³.
-            var cubicUnitScale = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Centimeters);
-            var volumeInCm3 = totalVolume * Math.Pow(cubicUnitScale, 3);
+            var unitScale = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Centimeters);
+            var volumeInCm3 = totalVolume * Math.Pow(unitScale, 3);
 
             dialog.SetVolume(volumeInCm3);
 

@@ -132,10 +132,10 @@ namespace LorleLix.Subcommands.NormalMove
 
                 if (obj.Geometry is Brep brep)
                 {
-                    var breps = Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh);
-                    if (breps != null)
+                    var brepMeshes = Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh);
+                    if (brepMeshes != null)
                     {
-                        foreach (var meshPart in breps)
+                        foreach (var meshPart in brepMeshes)
                         {
                             meshPart.Transform(currentTransform);
                             meshes.Add(meshPart);
@@ -152,10 +152,10 @@ namespace LorleLix.Subcommands.NormalMove
                     var brepFromSurface = surface.ToBrep();
                     if (brepFromSurface != null)
                     {
-                        var breps = Mesh.CreateFromBrep(brepFromSurface, MeshingParameters.FastRenderMesh);
-                        if (breps != null)
+                        var brepMeshes = Mesh.CreateFromBrep(brepFromSurface, MeshingParameters.FastRenderMesh);
+                        if (brepMeshes != null)
                         {
-                            foreach (var meshPart in breps)
+                            foreach (var meshPart in brepMeshes)
                             {
                                 meshPart.Transform(currentTransform);
                                 meshes.Add(meshPart);

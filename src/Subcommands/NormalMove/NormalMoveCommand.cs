@@ -22,32 +22,32 @@ namespace LorleLix.Subcommands.NormalMove
         public override Result RunCommand(RhinoDoc doc, SettingsDialog<NormalMoveSettings> settingsDialog)
         {
             // The picked surface only supplies closest points and normals. It is not moved.
-            var pickBaseSurfaceMode = RhinoGet.GetOneObject(
+            var pickBaseSurfaceResult = RhinoGet.GetOneObject(
                 StringLocalizer.Localize("{SelectSurface}"),
                 false,
                 ObjectType.Surface | ObjectType.Brep | ObjectType.Mesh | ObjectType.SubD,
                 out ObjRef surfaceRef);
 
-            if (pickBaseSurfaceMode != Result.Success)
+            if (pickBaseSurfaceResult != Result.Success)
             {
                 FinishCommand();
-                return pickBaseSurfaceMode;
+                return pickBaseSurfaceResult;
             }
 
             doc.Objects.UnselectAll();
 
-            var pickMovedObjectsMode = RhinoGet.GetMultipleObjects(
+            var pickMovedObjectsResult = RhinoGet.GetMultipleObjects(
                 StringLocalizer.Localize("{SelectObject}"),
                 false,
                 ObjectType.AnyObject,
                 out ObjRef[] objRefs);
 
-            if (pickMovedObjectsMode != Result.Success || objRefs is null || objRefs.Length == 0)
+            if (pickMovedObjectsResult != Result.Success || objRefs is null || objRefs.Length == 0)
             {
                 FinishCommand();
                 // A success with no objects counts as a cancel, so the caller never sees success
                 // without a selection.
-                return pickMovedObjectsMode == Result.Success ? Result.Cancel : pickMovedObjectsMode;
+                return pickMovedObjectsResult == Result.Success ? Result.Cancel : pickMovedObjectsResult;
             }
 
             doc.Objects.UnselectAll();

@@ -198,7 +198,7 @@ namespace LorleLix.Subcommands.NormalMove
             ShowMovedObjects();
             doc.Views.Redraw();
 
-            var modelSerialNumber = doc.BeginUndoRecord("Moving along normal");
+            var undoRecordSerialNumber = doc.BeginUndoRecord("Moving along normal");
             foreach (var movedObject in movedObjects)
             {
                 var transform = movedObject.GetTransform(previewConduit.Offset);
@@ -207,7 +207,7 @@ namespace LorleLix.Subcommands.NormalMove
                 var transformedObjectId = doc.Objects.Transform(movedObject.ObjectRef, transform, true);
                 movedObject.RefreshAfterTransform(doc, transformedObjectId, pointProvider, transform);
             }
-            doc.EndUndoRecord(modelSerialNumber);
+            doc.EndUndoRecord(undoRecordSerialNumber);
         }
 
         private void SettingsDialog_SettingsChanged(object? sender, NormalMoveSettings e)

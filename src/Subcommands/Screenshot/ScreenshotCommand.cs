@@ -34,8 +34,8 @@ namespace LorleLix.Subcommands.Screenshot
             }
 
             SaveFileDialog saveFileDialog = new();
-            saveFileDialog.Filters.Add(new FileFilter(("PNG Image"), ".png"));
-            saveFileDialog.Filters.Add(new FileFilter(("JPG Image"), ".jpg", ".jpeg"));
+            saveFileDialog.Filters.Add(new FileFilter("PNG Image", ".png"));
+            saveFileDialog.Filters.Add(new FileFilter("JPG Image", ".jpg", ".jpeg"));
 
             if (saveFileDialog.ShowDialog(null) != DialogResult.Ok)
             {

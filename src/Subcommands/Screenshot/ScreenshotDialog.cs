@@ -156,7 +156,7 @@ namespace LorleLix.Subcommands.Screenshot
             CaptureConfig currentConfig = Config;
             // Copies the current flags but always captures at 1024x768, whatever output size is
             // selected.
-            var bakConfig = new CaptureConfig()
+            var previewConfig = new CaptureConfig()
             {
                 DrawAxes = currentConfig.DrawAxes,
                 DrawGrid = currentConfig.DrawGrid,
@@ -165,7 +165,7 @@ namespace LorleLix.Subcommands.Screenshot
                 TransparentBackground = currentConfig.TransparentBackground
             };
             // The capture and the image it replaces are released once the new image is shown.
-            using var capture = CaptureService.CaptureAllViews(Rhino.RhinoDoc.ActiveDoc, bakConfig);
+            using var capture = CaptureService.CaptureAllViews(Rhino.RhinoDoc.ActiveDoc, previewConfig);
             var previousImage = preview.Image;
             preview.Image = Rhino.UI.EtoExtensions.ToEto(capture);
             previousImage?.Dispose();

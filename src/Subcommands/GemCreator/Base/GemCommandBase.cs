@@ -148,16 +148,16 @@ public abstract class GemCommandBase : CommandWithSettings<GemSettings>
             // Keep picking point until dialog is closed
             while (IsRunning && !dialogClosed)
             {
-                using var getSecondaryPoint = new GetPoint();
-                getSecondaryPoint.SetCommandPrompt(StringLocalizer.Localize("{PickCenterPointForNewGem}"));
-                getSecondaryPoint.ConstrainToConstructionPlane(true);
+                using var getCenterPoint = new GetPoint();
+                getCenterPoint.SetCommandPrompt(StringLocalizer.Localize("{PickCenterPointForNewGem}"));
+                getCenterPoint.ConstrainToConstructionPlane(true);
                 // Empty input is only accepted once a point exists, so Enter cannot finish without
                 // a center.
-                getSecondaryPoint.AcceptNothing(hasPlacementPoint);
+                getCenterPoint.AcceptNothing(hasPlacementPoint);
                 if (isFirstPickAttempt)
                     WriteGemDiagnostic("before_pick_point");
                 isWaitingForPoint = true;
-                var res = getSecondaryPoint.Get();
+                var res = getCenterPoint.Get();
                 isWaitingForPoint = false;
                 if (isFirstPickAttempt)
                 {
@@ -171,8 +171,8 @@ public abstract class GemCommandBase : CommandWithSettings<GemSettings>
                     break;
                 if (res == GetResult.Point)
                 {
-                    currentCenter = getSecondaryPoint.Point();
-                    currentNormal = getSecondaryPoint.View().ActiveViewport.ConstructionPlane().Normal;
+                    currentCenter = getCenterPoint.Point();
+                    currentNormal = getCenterPoint.View().ActiveViewport.ConstructionPlane().Normal;
                     hasPlacementPoint = true;
                     UpdatePreview();
                 }
@@ -184,7 +184,7 @@ public abstract class GemCommandBase : CommandWithSettings<GemSettings>
                 else
                 {
                     // Any other input ends the command with the getter's result
-                    return getSecondaryPoint.CommandResult();
+                    return getCenterPoint.CommandResult();
                 }
             }
 
