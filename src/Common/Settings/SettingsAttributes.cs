@@ -121,10 +121,6 @@ public class DoubleSettingAttribute : SettingsAttributeBase
             Increment = increment
         };
 
-        double minValue = MinValue;
-        double maxValue = MaxValue;
-        int precision = Precision;
-
         stepper.MouseWheel += (sender, e) =>
         {
             // Shift steps by 0.1 and Control steps by 0.05, but never by less than the increment,
@@ -136,10 +132,10 @@ public class DoubleSettingAttribute : SettingsAttributeBase
             double direction = e.Delta.Height > 0 ? 1.0 : -1.0;
             double newValue = stepper.Value + stepSize * direction;
 
-            if (newValue < minValue) newValue = minValue;
-            if (newValue > maxValue) newValue = maxValue;
+            if (newValue < MinValue) newValue = MinValue;
+            if (newValue > MaxValue) newValue = MaxValue;
 
-            stepper.Value = Math.Round(newValue, precision);
+            stepper.Value = Math.Round(newValue, Precision);
             // Marks the wheel event handled so the stepper does not also apply its own step.
             e.Handled = true;
         };
