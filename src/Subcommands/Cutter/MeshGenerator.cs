@@ -105,7 +105,7 @@ internal class MeshGenerator
 
     public static Brep CreateRegularCutter(GemInfo gem, CutterSettings cutter)
     {
-        var girdleCircle = ResolveGemAnalysis(gem, cutter);
+        var girdleCircle = ResolveGirdleCircle(gem, cutter);
         // A BottomScale of exactly zero would collapse the bottom rings to points, which a curve
         // loft cannot handle. Instead, the girdle is lofted straight to a single apex at the full
         // bottom depth.
@@ -158,7 +158,7 @@ internal class MeshGenerator
         return JoinAndCapBreps(breps);
     }
 
-    private static Circle ResolveGemAnalysis(GemInfo gem, CutterSettings cutter)
+    private static Circle ResolveGirdleCircle(GemInfo gem, CutterSettings cutter)
     {
         return gem.Circle.CreateOffset(cutter.VerticalOffset);
     }
